@@ -1,0 +1,24 @@
+using EventPlayerDesktop.Core.Security;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace EventPlayerDesktop.Core.Network;
+
+public sealed record SfxLabelItem(
+    string FileKey,
+    string FileName,
+    string NameZhCn,
+    string NameZhTw,
+    string NameEn,
+    int SortOrder = 0);
+
+/// <summary>
+/// Revision is returned with the fetched labels; SortOrder on each item defaults to zero.
+/// </summary>
+public sealed record SfxLabelsResult(
+    bool Ok,
+    string Message,
+    IReadOnlyList<SfxLabelItem> Items,
+    string Revision);

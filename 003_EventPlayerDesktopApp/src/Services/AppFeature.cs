@@ -1,0 +1,27 @@
+namespace EventPlayerDesktop.App.Services;
+
+/// <summary>
+/// Features that access checks can gate by tier; a blocked feature reports an AccessBlock reason.
+/// </summary>
+public enum AppFeature
+{
+    TwoTrackPlayback,
+    Waveform,
+    TrackDetail,
+    FileBrowser,
+    Playlist,
+    Settings,
+    Lyrics,
+    Tone,
+    Balance,
+    ExclusiveAudio,
+    ItunesImport,
+    RemoteFileSync,
+    FourTrack,
+    TwoTrackTwoPads,
+    PadPlayer,
+    AutoPlay,
+    ABLoop,
+    CustomCrossfade,
+    AudioDeviceRouting,
+}
