@@ -42,7 +42,7 @@ public static class AudioEngineFactory
                     try
                     {
                         var engine = new AsioMultichannelEngine(driver, rate, preferences?.Routes, decks);
-                        engine.Start();
+                        try { engine.Start(); } catch { engine.Dispose(); throw; }
                         var message = rate == requestedRate ? null : $"Driver '{driver}' does not support {requestedRate} Hz; using {rate} Hz.";
                         // The last argument is true only when the requested rate was honoured, so
                         // a working fallback rate still reports a degraded selection.
@@ -60,7 +60,7 @@ public static class AudioEngineFactory
             try
             {
                 var engine = new RoutedAudioEngine(preferences, decks);
-                engine.Start();
+                try { engine.Start(); } catch { engine.Dispose(); throw; }
                 // A routed engine is returned even if some buses failed; the last argument reports
                 // that partial state instead of falling through.
                 return new AudioEngineSelection(engine, asioDriverNames, "Routed multi-device audio.", engine.HasOutput && engine.BusErrors.Count == 0);
@@ -81,7 +81,7 @@ public static class AudioEngineFactory
                 // A device id that does not parse as an integer becomes -1, which MmeAudioEngine
                 // treats as the system default device.
                 var engine = new MmeAudioEngine(decks, int.TryParse(route, out var index) ? index : -1, requestedRate, bufferMs);
-                engine.Start();
+                try { engine.Start(); } catch { engine.Dispose(); throw; }
                 return new AudioEngineSelection(engine, asioDriverNames, "MME selected in Settings.", true);
             }
             catch (Exception ex)
@@ -101,7 +101,7 @@ public static class AudioEngineFactory
                 // first route's device. Each falls back to the other.
                 var id = exclusive ? preferences?.WasapiDeviceId ?? FirstRouteDevice(preferences) : FirstRouteDevice(preferences) ?? preferences?.WasapiDeviceId;
                 var engine = new WasapiAudioEngine(decks, id, exclusive, requestedRate, bufferMs);
-                engine.Start();
+                try { engine.Start(); } catch { engine.Dispose(); throw; }
                 return new AudioEngineSelection(engine, asioDriverNames, exclusive ? "WASAPI Exclusive selected in Settings." : "WASAPI Shared selected in Settings.", true);
             }
             catch (Exception ex)
@@ -117,7 +117,7 @@ public static class AudioEngineFactory
         try
         {
             var wasapi = new WasapiAudioEngine(decks, null, false, requestedRate, bufferMs);
-            wasapi.Start();
+            try { wasapi.Start(); } catch { wasapi.Dispose(); throw; }
             var reason = asioDriverNames.Count == 0
                 ? "No ASIO driver detected; using WASAPI."
                 : "ASIO detected but unavailable; using WASAPI. " + string.Join(" | ", errors);

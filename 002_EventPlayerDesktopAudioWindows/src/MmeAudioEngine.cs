@@ -22,8 +22,8 @@ public sealed class MmeAudioEngine : MixerAudioEngineBase
             ? WaveOut.GetCapabilities(deviceNumber).ProductName
             : "系统默认 MME 设备";
 
-        // Feeds the device from the meter, so master volume and spectrum are not in this backend's
-        // signal path.
-        AttachOutput(_output, new SampleToWaveProvider(MasterMeter));
+        // Feeds the device from the end of the chain, so master volume and spectrum are in this
+        // backend's signal path.
+        AttachOutput(_output, new SampleToWaveProvider(MasterSpectrum));
     }
 }

@@ -2,6 +2,7 @@ using EventPlayerDesktop.Core.Audio;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using NAudio.CoreAudioApi;
+using NAudio.Wave.Asio;
 
 namespace EventPlayerDesktop.Audio.Windows;
 
@@ -271,7 +272,7 @@ internal sealed class ChannelBusSampleProvider : ISampleProvider
         var temp = _temp;
         foreach (var input in _inputs)
         {
-            var count = input.provider.Read(temp.AsSpan());
+            var count = input.provider.Read(temp.AsSpan(0, required));
             // A short read only adds the frames that were returned, and the remainder stays
             // silent. The full length is always reported back.
             var valid = Math.Min(frames, count / 2);

@@ -30,9 +30,9 @@ public sealed class WasapiAudioEngine : MixerAudioEngineBase
         _output = new WasapiOut(_device,
             exclusive ? AudioClientShareMode.Exclusive : AudioClientShareMode.Shared,
             true, Math.Clamp(bufferMilliseconds, 20, 1000));
-        // Output is pulled through the master meter so the levels shown are what the device
-        // receives.
-        AttachOutput(_output, new SampleToWaveProvider(MasterMeter));
+        // Output is pulled from the end of the chain, so master volume and spectrum are in the
+        // device's signal path.
+        AttachOutput(_output, new SampleToWaveProvider(MasterSpectrum));
     }
 
     public override void Dispose()

@@ -7,6 +7,7 @@ using EventPlayerDesktop.Core.Audio;
 using EventPlayerDesktop.Core.Library;
 using EventPlayerDesktop.Core.Models;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace EventPlayerDesktop.Audio.Windows;
 
@@ -183,7 +184,7 @@ public sealed class WasapiDeck : IDeck
             _loopStart = TimeSpan.Zero;
             _loopEnd = TimeSpan.Zero;
             _loopEnabled = false;
-            _state = DeckPlaybackState.Ready;
+            _state = DeckPlaybackState.Loaded;
         }
 
         // Decode overview peaks OUTSIDE the lock (own second file instance); publish the best-so-far
@@ -256,7 +257,7 @@ public sealed class WasapiDeck : IDeck
             _provider.Playing = false;
             if (_reader is not null) _reader.CurrentTime = TimeSpan.Zero;
             _provider.Rewind();
-            _state = _reader is null ? DeckPlaybackState.NoSource : DeckPlaybackState.Ready;
+            _state = _reader is null ? DeckPlaybackState.Empty : DeckPlaybackState.Loaded;
         }
     }
 
@@ -347,7 +348,7 @@ public sealed class WasapiDeck : IDeck
             _reader?.Dispose();
             _reader = null;
             _tone = null;
-            _state = DeckPlaybackState.NoSource;
+            _state = DeckPlaybackState.Empty;
             _loopEnabled = false;
             _waveformPeaks = null;
         }

@@ -119,9 +119,10 @@ public static class ItunesLibraryParser
     {
         // Unescapes first, so "%20" becomes a space before the scheme prefix is stripped.
         var path = Uri.UnescapeDataString(location);
-        if (path.StartsWith("file://localhost/", StringComparison.OrdinalIgnoreCase)) path = path["file://localhost/".Length..];
-        else if (path.StartsWith("file:///", StringComparison.OrdinalIgnoreCase)) path = path["file:///".Length..];
+        if (path.StartsWith("file://localhost/", StringComparison.OrdinalIgnoreCase)) path = path["file://localhost".Length..];
         else if (path.StartsWith("file://", StringComparison.OrdinalIgnoreCase)) path = path["file://".Length..];
+        // "/C:/Music" is a Windows drive path; any other "/..." is a POSIX path and keeps its root.
+        if (path.Length > 2 && path[0] == '/' && path[2] == ':' && char.IsLetter(path[1])) path = path[1..];
         return path.Replace('/', Path.DirectorySeparatorChar);
     }
 

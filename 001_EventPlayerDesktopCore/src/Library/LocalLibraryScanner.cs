@@ -6,8 +6,6 @@ using File = TagLib.File;
 
 namespace EventPlayerDesktop.Core.Library;
 
-public enum LocalScanPhase { Enumerating, ReadingTags }
-
 public sealed record LocalScanProgress(
     LocalScanPhase Phase, int FilesFound, int FilesRead = 0, int TotalFiles = 0);
 

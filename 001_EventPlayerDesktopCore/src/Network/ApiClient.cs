@@ -41,7 +41,7 @@ public sealed class ApiClient
             var tokenText = tokenElement.GetString() ?? string.Empty;
             var session = new AccountSession(
                 Token: tokenText,
-                Id: GetLong(user, "id"),
+                UserId: GetLong(user, "id"),
                 Username: GetString(user, "username") ?? account,
                 Nickname: GetString(user, "nickname"),
                 Phone: GetString(user, "phone"),
@@ -74,7 +74,7 @@ public sealed class ApiClient
         catch (Exception ex) { return new AuthActionResult(false, $"网络错误：{ex.Message}"); }
     }
 
-    public async Task<AuthActionResult> UpdateProfileAsync(string? nickname, string? phone, string? email, CancellationToken cancellationToken = default)
+    public async Task<AuthActionResult> UpdateProfileAsync(string? nickname = null, string? phone = null, string? email = null, CancellationToken cancellationToken = default)
     {
         // Null fields are serialized as JSON null, not omitted.
         var body = JsonSerializer.Serialize(new { nickname, phone, email });
@@ -355,8 +355,8 @@ public sealed class ApiClient
                     items.Add(new SfxLabelItem(
                         FileKey: key,
                         FileName: GetString(item, "fileName"),
-                        NameZhCN: GetString(item, "nameZhCN") ?? string.Empty,
-                        NameZhTW: GetString(item, "nameZhTW") ?? string.Empty,
+                        NameZhCn: GetString(item, "nameZhCN") ?? string.Empty,
+                        NameZhTw: GetString(item, "nameZhTW") ?? string.Empty,
                         NameEn: GetString(item, "nameEn") ?? string.Empty,
                         SortOrder: (int)GetLong(item, "sortOrder")));
                 }

@@ -6,7 +6,7 @@ namespace EventPlayerDesktop.Core.Network;
 /// Code defaults to 0 and Json to null when the caller omits them.
 /// </summary>
 public sealed record LoginResult(bool Ok, string Message, AccountSession? Session, int Code = 0, string? Json = null);
-public sealed record AuthActionResult(bool Ok, string Message, int Code, string? Json);
+public sealed record AuthActionResult(bool Ok, string Message, int Code = 0, string? Json = null);
 public sealed record BoundDevice(long Id, string DeviceId, string DeviceName, string BoundAt);
 public sealed record DeviceListResult(bool Ok, string Message, IReadOnlyList<BoundDevice> Devices);
 /// <summary>

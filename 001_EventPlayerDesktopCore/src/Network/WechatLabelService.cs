@@ -1,4 +1,3 @@
-using EventPlayerDesktop.Core.Security;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
@@ -21,4 +20,4 @@ public sealed record SfxLabelsResult(
     bool Ok,
     string Message,
     IReadOnlyList<SfxLabelItem> Items,
-    string Revision);
+    string? Revision = null);

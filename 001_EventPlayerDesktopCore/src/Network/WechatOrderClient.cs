@@ -1,4 +1,3 @@
-using EventPlayerDesktop.Core.Security;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;

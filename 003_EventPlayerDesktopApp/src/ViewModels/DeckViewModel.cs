@@ -210,7 +210,7 @@ public sealed partial class DeckViewModel : ObservableObject
             Refresh();
         }
 
-        return _deck.State != DeckPlaybackState.Finished;
+        return _deck.State != DeckPlaybackState.Ended;
     }
 
     public void Start()
@@ -490,7 +490,7 @@ public sealed partial class DeckViewModel : ObservableObject
 
     public void Refresh()
     {
-        if (ResetAtEnd && _deck.State == DeckPlaybackState.Reset)
+        if (ResetAtEnd && _deck.State == DeckPlaybackState.Ended)
         {
             _deck.Stop();
         }
@@ -520,7 +520,7 @@ public sealed partial class DeckViewModel : ObservableObject
         StateText = _deck.State.ToString();
         IsPlaying = _deck.State == DeckPlaybackState.Playing;
         IsPaused = _deck.State == DeckPlaybackState.Paused;
-        IsStopped = _deck.State is DeckPlaybackState.Reset or DeckPlaybackState.Stopped or DeckPlaybackState.Empty or DeckPlaybackState.Finished;
+        IsStopped = _deck.State is DeckPlaybackState.Ended or DeckPlaybackState.Loaded or DeckPlaybackState.Empty;
         var deckSnapshot = $"{StateText}|{IsStopped}";
         if (deckSnapshot != _loggedDeckState)
         {

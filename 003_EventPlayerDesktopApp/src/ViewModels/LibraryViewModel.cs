@@ -255,7 +255,7 @@ public partial class LibraryViewModel : ObservableObject
     private void ApplyScanProgress(LocalScanProgress progress)
     {
         var loc = LocalizationService.Instance;
-        if (progress.Phase == LocalScanPhase.DiscoveringFiles)
+        if (progress.Phase == LocalScanPhase.Enumerating)
         {
             ImportMessage = loc.Format("progress_scan_folder", progress.FilesFound);
             ImportProgress = 0;
