@@ -12,7 +12,13 @@ public sealed class AudioEngineTests : IDisposable
     private readonly IAudioEngine _engine;
     private readonly string _folder = TestFiles.NewFolder();
 
-    public AudioEngineTests() => _engine = AudioEngineFactory.Create(null, _decks).Engine;
+    public AudioEngineTests()
+    {
+        // The tests block their threads while they wait; enough pool threads keep the decks' loop
+        // timers on time meanwhile.
+        ThreadPool.SetMinThreads(16, 16);
+        _engine = AudioEngineFactory.Create(null, _decks).Engine;
+    }
 
     public void Dispose()
     {
