@@ -12,8 +12,6 @@ using Avalonia.Threading;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Views;
 using EventPlayerDesktop.Core.Models;
-using EventPlayerDesktop.Core.Services.LookupTable;
-using EventPlayerDesktop.Player.Audio;
 
 namespace EventPlayerDesktop.App;
 

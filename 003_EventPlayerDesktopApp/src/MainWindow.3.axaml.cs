@@ -15,6 +15,9 @@ namespace EventPlayerDesktop.App;
 
 public partial class MainWindow : Window, Views.IDragGhostHost
 {
+    public Task FlyCoverAsync(Bitmap? cover, Rect from, Rect to, TimeSpan duration, Func<Task>? onReach = null)
+        => RunFlyingTileGhostAsync(from, cover, onReach, to, duration);
+
     private async Task RunFlyingTileGhostAsync(
         Rect from,
         Bitmap? cover,

@@ -257,7 +257,7 @@ public partial class MainWindow : Window, IDragGhostHost
 
         // GetCursorPos gives screen pixels; PointToClient turns them into window coordinates for
         // the canvas.
-        var p = PointToClient(new PixelPoint(nativePoint.X, nativePoint.Y));
+        var p = this.PointToClient(new PixelPoint(nativePoint.X, nativePoint.Y));
         // Fixed offsets place the ghost so the cursor sits 104 to the right of and 30 below its
         // top-left corner.
         Canvas.SetLeft(_deckGhost, p.X - 104);
@@ -382,8 +382,6 @@ public partial class MainWindow : Window, IDragGhostHost
             await Task.Delay(16);
         }
     }
-
-    private readonly record struct NativePoint(int X, int Y);
 
     /// <summary>
     /// Unsubscribe from the old view model before taking the new one, so a swapped DataContext

@@ -20,7 +20,11 @@ public sealed class ApiClient
     /// One HttpClient is reused for every call. The 12-second timeout surfaces as an exception,
     /// which each method turns into a failed result instead of throwing.
     /// </summary>
-    private readonly HttpClient _http = new() { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(12) };
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(EffectiveBaseUrl), Timeout = TimeSpan.FromSeconds(12) };
+
+    /// <summary>The backend in use: EP_API_BASE_URL when set (a stand-in or test server), else BaseUrl.</summary>
+    public static string EffectiveBaseUrl
+        => Environment.GetEnvironmentVariable("EP_API_BASE_URL") is { Length: > 0 } url ? url : BaseUrl;
 
     public async Task<LoginResult> LoginAsync(string account, string password, CancellationToken cancellationToken = default)
     {

@@ -27,8 +27,12 @@ public sealed class SoundEffectPackInstaller
         _resolveOverwrite = resolveOverwrite;
     }
 
+    /// <summary>The CDN in use: EP_SFX_CDN_BASE when set (a stand-in or test server), else CdnBase.</summary>
+    public static string EffectiveCdnBase
+        => Environment.GetEnvironmentVariable("EP_SFX_CDN_BASE") is { Length: > 0 } url ? url.TrimEnd('/') : CdnBase;
+
     public static string ManifestUrl(int version = PackVersion)
-        => $"{CdnBase}/EventPlayer-SoundEffects-v{version}.manifest.json";
+        => $"{EffectiveCdnBase}/EventPlayer-SoundEffects-v{version}.manifest.json";
 
     public async Task<(int Copied, int Skipped)> InstallAsync(
         string targetDir,

@@ -24,4 +24,8 @@ public enum AppFeature
     ABLoop,
     CustomCrossfade,
     AudioDeviceRouting,
+    // The surfaces that may sit behind an account.
+    Sampler, EmergencySamples, SamplesAdmin,
+    AllEvents, GlobalRules, Notifications, Groups, Accounts, Devices, Roles,
+    EchoFx, AlfybeatFx, FrozenFx, ShardersFx, SiroccoFx,
 }

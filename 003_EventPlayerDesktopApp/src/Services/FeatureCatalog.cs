@@ -1,16 +1,5 @@
 namespace EventPlayerDesktop.App.Services;
 
-/// <summary>Which account level unlocks a surface.</summary>
-public enum FeatureTier { Free, Login, Premium }
-
-/// <summary>The surfaces that may sit behind an account.</summary>
-public enum AppFeature
-{
-    Sampler, EmergencySamples, SamplesAdmin,
-    AllEvents, GlobalRules, Notifications, Groups, Accounts, Devices, Roles,
-    EchoFx, AlfybeatFx, FrozenFx, ShardersFx, SiroccoFx,
-}
-
 /// <summary>
 /// The tier order Free, Login, Premium follows the enum's declaration.
 /// </summary>
@@ -21,6 +10,7 @@ public static class FeatureCatalog
     {
         AppFeature.EchoFx or AppFeature.AlfybeatFx => FeatureTier.Login,
         AppFeature.FrozenFx or AppFeature.ShardersFx or AppFeature.SiroccoFx => FeatureTier.Premium,
+        AppFeature.PadPlayer => FeatureTier.Premium,
         _ => FeatureTier.Free,
     };
 }

@@ -1097,8 +1097,8 @@ public partial class LibraryViewModel : ObservableObject
             null,
             false,
             isRoot: true,
-            childrenFactory: () => BuildLocalChildren(index, string.Empty),
-            hasDescendants: index.Folders.Count > 0);
+            lazyChildren: () => BuildLocalChildren(index, string.Empty),
+            hasChildren: index.Folders.Count > 0);
         // The first level of folders is loaded right away. Deeper levels load through
         // childrenFactory when expanded.
         node.EnsureChildrenLoaded();
@@ -1133,8 +1133,8 @@ public partial class LibraryViewModel : ObservableObject
                 null,
                 isFolder: true,
                 isRoot: false,
-                childrenFactory: () => BuildLocalChildren(index, current.RelativePath),
-                hasDescendants: current.Children.Count > 0));
+                lazyChildren: () => BuildLocalChildren(index, current.RelativePath),
+                hasChildren: current.Children.Count > 0));
         }
 
         return result;

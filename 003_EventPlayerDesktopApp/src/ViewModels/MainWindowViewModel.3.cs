@@ -47,7 +47,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         audioRoutingStatus = string.Empty;
         AudioRoutes = new ObservableCollection<AudioRouteViewModel>();
         AudioDeviceProfiles = new ObservableCollection<AudioDeviceProfileViewModel>();
-        restoreLastSession = true;
+        restoreLastSession = LoadRestoreLastSessionPreference();
         hideWindowScrollbars = true;
         legalDocumentTitle = string.Empty;
         legalDocumentBody = string.Empty;
@@ -322,7 +322,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            Decks[0].LoadFile(track.FilePath, autoStart: true);
+            Decks[0].LoadFile(track.FilePath, applyAutoPlay: true);
         };
         Library.TrackLoadToDeckRequested = (track, deckIndex) =>
         {
@@ -339,7 +339,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            Decks[deckIndex].LoadFile(track.FilePath, autoStart: true);
+            Decks[deckIndex].LoadFile(track.FilePath, applyAutoPlay: true);
             StatusText = $"已导入到 T{deckIndex + 1}";
         };
         Library.AddTrackToAutoPlayRequested = track =>
@@ -495,7 +495,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             // A demo load blocks the exit save, so the next start does not restore the demo file
             // as the user's session.
             _skipSessionSave = true;
-            Decks[0].LoadFile(demoWav, autoStart: true);
+            Decks[0].LoadFile(demoWav, applyAutoPlay: true);
             Decks[0].Start();
 
             if (Environment.GetEnvironmentVariable("EP_DEMO_LOOP") == "1")

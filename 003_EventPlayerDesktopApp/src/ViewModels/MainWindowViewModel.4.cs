@@ -18,7 +18,6 @@ using EventPlayerDesktop.App.Localization;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.Audio.Windows;
 using EventPlayerDesktop.Core.Audio;
-using EventPlayerDesktop.Core.LED;
 
 namespace EventPlayerDesktop.App.ViewModels;
 
@@ -530,11 +529,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             var missing = preferences.Backend.ToUpperInvariant() switch
             {
                 "ASIO" => !string.IsNullOrWhiteSpace(preferences.AsioDriver)
-                    && !DeviceAvailable("ASIO", preferences.AsioDriver),
+                    && !IsAudioChoiceAvailable("ASIO", preferences.AsioDriver),
                 "MME" => !string.IsNullOrWhiteSpace(preferences.MmeDevice)
-                    && !DeviceAvailable("MME", preferences.MmeDevice),
+                    && !IsAudioChoiceAvailable("MME", preferences.MmeDevice),
                 _ => !string.IsNullOrWhiteSpace(preferences.WasapiDeviceId)
-                    && !DeviceAvailable(preferences.Backend, preferences.WasapiDeviceId)
+                    && !IsAudioChoiceAvailable(preferences.Backend, preferences.WasapiDeviceId)
             };
             if (missing)
                 return true;
@@ -545,7 +544,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             // Routes without a device id are skipped rather than counted as missing.
             if (string.IsNullOrWhiteSpace(route.DeviceId))
                 continue;
-            if (!DeviceAvailable(route.Backend, route.DeviceId))
+            if (!IsAudioChoiceAvailable(route.Backend, route.DeviceId))
                 return true;
         }
         return false;

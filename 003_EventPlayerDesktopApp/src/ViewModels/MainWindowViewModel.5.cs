@@ -18,14 +18,11 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EventPlayerDesktop.App.Authentication;
-using EventPlayerDesktop.App.Behaviors;
 using EventPlayerDesktop.App.Controls;
 using EventPlayerDesktop.App.Localization;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Theme;
 using EventPlayerDesktop.Audio.Windows;
-using EventPlayerDesktop.Core.AutoPlay;
 using EventPlayerDesktop.Core.Library;
 using Avalonia;
 
@@ -268,6 +265,66 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     [RelayCommand]
     private void CloseTrackDetail() => IsTrackDetailOpen = false;
+
+    /// <summary>
+    /// Opens the detail sheet for a library track and wires its actions: load to a deck, add to
+    /// auto-play, lyrics, removal from the open playlist, and preview on the Preview output.
+    /// </summary>
+    private void ShowTrackDetail(LibraryTrackViewModel track)
+    {
+        var detail = new TrackDetailViewModel(
+            track,
+            canRemove: Library.CanRemoveTracksFromCurrentPlaylist,
+            fourDecks: !IsTwoTrack,
+            canLoadToPlayer: !AutoPlay.IsEngineRunning);
+        detail.LoadToPlayerRequested = (_, deckIndex) =>
+        {
+            Library.TrackLoadToDeckRequested?.Invoke(track.Track, deckIndex);
+            IsTrackDetailOpen = false;
+        };
+        detail.OpenAutoPlayRequested = OpenAutoPlayPanel;
+        detail.AddToAutoPlayRequested = () =>
+        {
+            AutoPlay.AddPath(track.Track.FilePath);
+            StatusText = $"已添加到自动播放列表：{track.Title}";
+        };
+        detail.CloseRequested = () => IsTrackDetailOpen = false;
+        detail.LyricsRequested = OpenLyricsPanel;
+        detail.RemoveRequested = () => Library.RemoveTrackFromCurrentPlaylist(track);
+        detail.PreviewToggleRequested = () =>
+        {
+            if (EnsurePreview() is not { } preview)
+                return;
+            if (!string.Equals(preview.LoadedPath, detail.FilePath, StringComparison.OrdinalIgnoreCase))
+                preview.Load(detail.FilePath);
+            preview.TogglePlayPause();
+        };
+        detail.PreviewStopRequested = () => _previewAudio?.Stop();
+        detail.PreviewDeck = EnsurePreview() is not null ? _previewDeck : null;
+        TrackDetail = detail;
+        IsTrackDetailOpen = true;
+    }
+
+    /// <summary>
+    /// The preview player opens its own WASAPI output on the Preview route's device. Where that
+    /// output cannot be opened, the status line says so and preview stays off.
+    /// </summary>
+    private PreviewAudioPlayer? EnsurePreview()
+    {
+        if (_previewAudio is not null)
+            return _previewAudio;
+        try
+        {
+            var route = AudioRoutes.FirstOrDefault(r => string.Equals(r.Slot, "Preview", StringComparison.OrdinalIgnoreCase));
+            _previewAudio = new PreviewAudioPlayer(route?.SelectedDevice?.Id);
+            _previewDeck = new DeckViewModel(_previewAudio.Deck, 4, PickAudioFileAsync);
+        }
+        catch (Exception ex)
+        {
+            StatusText = LocalizationService.Instance.Format("preview_unavailable", ex.Message);
+        }
+        return _previewAudio;
+    }
 
     private void OnTrackRemovedFromPlaylist(LibraryTrackViewModel track)
     {

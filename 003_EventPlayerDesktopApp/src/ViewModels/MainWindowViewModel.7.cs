@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EventPlayerDesktop.Audio.Windows;
-using EventPlayerDesktop.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -12,166 +11,14 @@ using EventPlayerDesktop.App.Controls;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Views;
 using EventPlayerDesktop.Core.Audio;
-using EventPlayerDesktop.Core.Autoplay;
-using EventPlayerDesktop.Core.GamePackages;
 using EventPlayerDesktop.Core.Update;
-using EventPlayerDesktop.Core.UiState;
 using EventPlayerDesktop.Core.Library;
-using EventPlayerDesktop.Core.Log;
-using EventPlayerDesktop.Core.Scene;
 
 namespace EventPlayerDesktop.App.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private double masterRmsLevel;
-
-    [ObservableProperty]
-    private IReadOnlyList<float> spectrumBands = new float[AudioEngine.SpectrumBandCount];
-
-    [ObservableProperty]
-    private double masterPeakHold;
-
-    [ObservableProperty]
-    private double masterLeftPeakHold;
-
-    [ObservableProperty]
-    private double masterRightPeakHold;
-
-    [ObservableProperty]
-    private bool masterClipping;
-
-    [ObservableProperty]
-    private bool isPlayerAreaCollapsed;
-
-    [RelayCommand]
-    private void TogglePlayerArea()
-    {
-        IsPlayerAreaCollapsed = !IsPlayerAreaCollapsed;
-    }
-
-    [ObservableProperty]
-    private int _batteryPercent = -1;
-
     partial void OnBatteryPercentChanged(int value) => OnPropertyChanged(nameof(BatteryText));
-
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
-    private void CancelAudioSettingsApply()
-    {
-        // Rolls back only when some audio setting differs from the snapshot taken on opening the
-        // panel, so cancelling without edits does not reconfigure the engine.
-        if (SelectedDriverMode != _originalDriverMode
-            || SelectedAudioChoice != _originalAudioChoice
-            || SelectedBufferFrames != _originalBufferFrames
-            || SelectedSampleRate != _originalSampleRate
-            || LinkLeftRightHardware != _originalLinkLeftRightHardware
-            || LeftHardwareDevice != _originalLeftHardwareDevice
-            || LeftHardwareChannel != _originalLeftHardwareChannel
-            || RightHardwareDevice != _originalRightHardwareDevice
-            || RightHardwareChannel != _originalRightHardwareChannel)
-        {
-            SelectedDriverMode = _originalDriverMode;
-            SelectedAudioChoice = _originalAudioChoice;
-            SelectedBufferFrames = _originalBufferFrames;
-            SelectedSampleRate = _originalSampleRate;
-            LinkLeftRightHardware = _originalLinkLeftRightHardware;
-            LeftHardwareDevice = _originalLeftHardwareDevice;
-            LeftHardwareChannel = _originalLeftHardwareChannel;
-            RightHardwareDevice = _originalRightHardwareDevice;
-            RightHardwareChannel = _originalRightHardwareChannel;
-            // Route 0 and route 1 are indexed directly, so AudioRoutes must hold at least two
-            // entries here; when the snapshot is shorter, FindDevice gets null and the current
-            // source pair on route 0 is kept.
-            AudioRoutes[0].SelectedDevice = FindDevice(_originalAudioRoutes.Count > 0 ? _originalAudioRoutes[0].DeviceId : null);
-            AudioRoutes[0].SelectedSourcePair = _originalAudioRoutes.Count > 0 ? _originalAudioRoutes[0].SelectedSourcePair : AudioRoutes[0].SelectedSourcePair;
-            AudioRoutes[1].SelectedDevice = FindDevice(_originalAudioRoutes.Count > 1 ? _originalAudioRoutes[1].DeviceId : null);
-            // The flag stays raised only while hardware routes are re-synced from the restored
-            // selections, and the finally block clears it even if the sync throws.
-            IsRestoringAudioSettings = true;
-            try
-            {
-                SyncHardwareRoutesFromSelections();
-            }
-            finally
-            {
-                IsRestoringAudioSettings = false;
-            }
-            // Route snapshots are restored after the sync and before the configuration is applied,
-            // so the engine receives the rolled-back routing.
-            RestoreRouteSnapshots();
-            ApplyAudioSettingsConfiguration();
-        }
-
-        // Native low latency is switched off whenever the panel closes on a WASAPI mode, even if
-        // no setting was rolled back.
-        if (_engine.IsNativeLowLatencyEnabled
-            && SelectedDriverMode is "WASAPI Shared" or "WASAPI Exclusive")
-        {
-            IsNativeLowLatency = false;
-        }
-
-        IsAudioSettingsPanelOpen = false;
-    }
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
-    private void ConfirmAudioSettingsApply()
-    {
-        // Confirming puts the master volume back to the value saved earlier under
-        // _originalMasterVolume, rather than keeping any change made while the panel was open.
-        MasterVolume = _originalMasterVolume;
-        IsAudioSettingsPanelOpen = false;
-    }
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
-    private void OpenAudioControlPanel()
-    {
-        if (SelectedDriverMode == "ASIO")
-        {
-            // The first route with a device supplies the ASIO name, then the engine's ASIO device
-            // name, and an empty string when neither is set.
-            string asioDeviceName = AudioRoutes.FirstOrDefault(r => r.SelectedDevice is not null)?.SelectedDevice?.Name
-                ?? _engine.AsioDeviceName ?? "";
-            AudioOutputService.OpenAsioControlPanel(asioDeviceName);
-        }
-    }
-
-    [ObservableProperty]
-    private string? selectedDriverMode;
-
-    [ObservableProperty]
-    private AudioOutputChoice? selectedAudioChoice;
-
-    [ObservableProperty]
-    private int selectedBufferFrames = 256;
-
-    [ObservableProperty]
-    private int selectedSampleRate = 48000;
-
-    [ObservableProperty]
-    private bool restoreLastSession;
-
-    [ObservableProperty]
-    private bool hideWindowScrollbars;
-
-    [ObservableProperty]
-    private bool isAutoPlayPanelOpen;
-
-    [ObservableProperty]
-    private bool isLyricsPanelOpen;
-
-    [ObservableProperty]
-    private double fadeSeconds = 0.2;
-
-    [ObservableProperty]
-    private double balanceAnimationSeconds = 5.0;
-
-    [ObservableProperty]
-    private int ledSyncMilliseconds;
-
-    [ObservableProperty]
-    private double masterVolume = 1.0;
-
-    [ObservableProperty]
-    private double outputBalance = 0.5;
 
     partial void OnSelectedDriverModeChanged(string? value)
     {
@@ -300,9 +147,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(OutputBalanceText));
     }
 
-    [ObservableProperty]
-    private double masterToneLow = AudioEngine.MasterFilterMaxHz;
-
     partial void OnMasterToneLowChanged(double value)
     {
         if (!_disposed)
@@ -310,18 +154,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(MasterToneLowText));
     }
 
-    [ObservableProperty]
-    private double masterToneHigh = AudioEngine.MasterFilterMinHz;
-
     partial void OnMasterToneHighChanged(double value)
     {
         if (!_disposed)
             _engine.MasterToneHigh = (float)value;
         OnPropertyChanged(nameof(MasterToneHighText));
     }
-
-    [ObservableProperty]
-    private DeskMode deskMode = DeskMode.FourTrack;
 
     partial void OnDeskModeChanged(DeskMode value)
     {

@@ -118,7 +118,7 @@ public partial class PadViewModel : ObservableObject
             {
                 // A colour string that cannot be parsed falls back to gray instead of breaking the
                 // binding.
-                return new SolidColorBrush(Color.Parse(Color));
+                return new SolidColorBrush(Avalonia.Media.Color.Parse(Color));
             }
             catch
             {
@@ -135,7 +135,7 @@ public partial class PadViewModel : ObservableObject
             var opacity = IsActive ? 0.95 : 0.30;
             try
             {
-                return new SolidColorBrush(Color.Parse(Color), opacity);
+                return new SolidColorBrush(Avalonia.Media.Color.Parse(Color), opacity);
             }
             catch
             {

@@ -51,12 +51,17 @@ public partial class AccountPanel : UserControl
         {
             box.GotFocus += Password_GotFocus;
             box.LostFocus += Password_LostFocus;
+            // Tunnelling, so the filter sees typed text before the box inserts it.
+            box.AddHandler(TextInputEvent, AsciiPassword_TextInput, RoutingStrategies.Tunnel);
         }
         // When the panel's content overflows, the vertical scrollbar appears over
         // the top-right of the scrollable content, covering the X close button
         // (which sits in the panel's padding). Track the bar's live width into a
         // right inset on that button row so the X always clears the bar.
         PanelScroll.LayoutUpdated += (_, _) => SyncCloseWithScrollBar();
+        DeviceLimitList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildLimitDeviceItem());
+        DeviceLimitTitle.Foreground = CreateAccentBrush();
+        DeviceList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildDeviceItem());
     }
 
     /// <summary>
@@ -177,6 +182,7 @@ public partial class AccountPanel : UserControl
         }
         // Fresh dialog each time so its own fields start empty; it inherits this
         // panel's DataContext so it can submit via the same AccountViewModel.
+        (DataContext as AccountViewModel)?.PrepareChangePasswordDialog();
         await ChangePasswordDialog.ShowOver(owner, DataContext);
     }
 

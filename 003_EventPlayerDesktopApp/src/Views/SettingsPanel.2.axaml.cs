@@ -21,11 +21,6 @@ namespace EventPlayerDesktop.App.Views;
 
 public partial class SettingsPanel : UserControl
 {
-    public SettingsPanel()
-    {
-        InitializeComponent();
-    }
-
     private static ControlTheme CreateAvailabilityItemTheme()
     {
         // BasedOn keeps the app's default ComboBoxItem look; if no application or resource is

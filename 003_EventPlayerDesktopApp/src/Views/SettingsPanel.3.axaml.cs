@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using EventPlayerDesktop.App.Controls;
 
 namespace EventPlayerDesktop.App.Views
 {

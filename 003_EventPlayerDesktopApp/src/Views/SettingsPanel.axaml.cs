@@ -9,6 +9,13 @@ public partial class SettingsPanel : UserControl
     public SettingsPanel()
     {
         InitializeComponent();
+        // The item templates and themes are built in code (SettingsPanel.2 and .3).
+        DriverModeBox.ItemTemplate = CreateDriverModeTemplate();
+        DeviceBox.ItemTemplate = CreateDeviceItemTemplate();
+        DeviceBox.ItemContainerTheme = CreateAvailabilityItemTheme();
+        RoutesList.ItemTemplate = CreateOutputRowTemplate();
+        LedStylesList.ItemsPanel = CreateEqualColumnsPanelTemplate();
+        LedStylesList.ItemTemplate = LedStyleOptionTemplate;
     }
 
     private async void AboutRow_Click(object? sender, RoutedEventArgs e)

@@ -1,0 +1,23 @@
+using System;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+
+namespace EventPlayerDesktop.App.Localization;
+
+/// <summary>
+/// <c>{loc:Tr key}</c> or <c>{loc:Tr Key=key}</c>: a one-way binding to the key's text, so it
+/// follows language switches.
+/// </summary>
+public sealed class TrExtension : MarkupExtension
+{
+    public TrExtension()
+    {
+    }
+
+    public TrExtension(string key) => Key = key;
+
+    public string Key { get; set; } = string.Empty;
+
+    public override object ProvideValue(IServiceProvider serviceProvider)
+        => new Binding($"[{Key}]") { Source = LocalizationService.Instance, Mode = BindingMode.OneWay };
+}
