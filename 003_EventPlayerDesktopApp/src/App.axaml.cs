@@ -40,9 +40,9 @@ public partial class App : Application
             viewModel.LyricsFilePicker = () => window.PickLyricsFileAsync();
             viewModel.FolderPicker = () => window.PickFolderAsync();
             viewModel.ImageFilePicker = () => window.PickImageFileAsync();
-            // The view model is disposed when the main window starts closing, so nothing should
-            // use it after that point.
-            window.Closing += (_, _) => viewModel.Dispose();
+            // The view model is disposed once the main window has closed (a cancelled close keeps
+            // it), so nothing should use it after that point.
+            window.Closed += (_, _) => viewModel.Dispose();
             desktop.MainWindow = window;
         }
 
