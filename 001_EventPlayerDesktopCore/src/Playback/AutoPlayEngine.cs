@@ -247,6 +247,7 @@ public sealed class AutoPlayEngine : IDisposable
   {
     lock (_gate)
     {
+      var previous = _queue.Current;
       if (_disposed || !_queue.Select(track))
         return;
 
@@ -260,8 +261,8 @@ public sealed class AutoPlayEngine : IDisposable
       if (_crossfading)
         return;
 
-      // Ignore clicks on the track that is already on the active deck.
-      if (SameTrack(_active.Track, track))
+      // Ignore clicks on the track that is already playing.
+      if (Equals(previous, track))
         return;
 
       if (_state == AutoPlayState.Paused)
@@ -320,6 +321,8 @@ public sealed class AutoPlayEngine : IDisposable
     _active.EngineGain = 1f;
     _standby.EngineGain = 0f;
     Load(_active, current);
+    // A failed load has ended the run (see Load); the deck does not hold the track.
+    if (!SameFile(_active.Track, current)) return;
     _startFadeTargetVolume = _active.Volume;
     // A near-silent deck volume would make the fade-in inaudible, so 0.8 is used as the target
     // instead.
@@ -333,9 +336,6 @@ public sealed class AutoPlayEngine : IDisposable
     _state = AutoPlayState.Playing;
     _timer.Change(50, 50);
   }
-
-  private static bool SameTrack(TrackInfo? a, TrackInfo b) =>
-    SameFile(a, b) && a!.EffectiveStart == b.EffectiveStart;
 
   private static bool SameFile(TrackInfo? a, TrackInfo b) =>
     a is not null && string.Equals(a.FilePath, b.FilePath, StringComparison.OrdinalIgnoreCase);
@@ -455,13 +455,9 @@ public sealed class AutoPlayEngine : IDisposable
 
   private void PreloadNext()
   {
-    var next = _queue.PeekNext;
+    var next = _queue.PeekNext ?? (_loop ? _queue.PeekFirst : null);
     if (next is null)
-    {
-      if (_loop)
-        _ = _queue.Current;
       return;
-    }
 
     try
     {

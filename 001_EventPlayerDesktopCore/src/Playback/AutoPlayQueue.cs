@@ -19,6 +19,7 @@ public sealed class AutoPlayQueue
   public int CurrentTrackIndex => _position < 0 || _position >= _order.Count ? -1 : _order[_position];
   public bool HasNext => _position + 1 < _order.Count;
   public TrackInfo? PeekNext => _position + 1 >= _order.Count ? null : _tracks[_order[_position + 1]];
+  public TrackInfo? PeekFirst => _order.Count == 0 ? null : _tracks[_order[0]];
 
   public void Reset(IEnumerable<TrackInfo> tracks, AutoPlayMode mode = AutoPlayMode.Sequential)
   {

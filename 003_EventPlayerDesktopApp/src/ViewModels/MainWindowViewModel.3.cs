@@ -238,6 +238,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         Pads.OpenSettings = _ => OpenPadSettings();
         Pads.Bank1.FadeSeconds = FadeSeconds;
         Pads.Bank2.FadeSeconds = FadeSeconds;
+        AutoPlay.CrossfadeSeconds = FadeSeconds;
+        FadeSeconds = LoadNumberPreference("fade-seconds.txt", FadeSeconds);
+        BalanceAnimationSeconds = LoadNumberPreference("balance-animation-seconds.txt", BalanceAnimationSeconds);
         Premium = new PremiumViewModel(_api, OpenLoginForPurchase, OpenPurchaseWebsite);
         EventPlayerDesktop.App.Services.SoundEffectLabels.Changed += Pads.RefreshLabels;
         _ = EventPlayerDesktop.App.Services.SoundEffectLabels.InitializeAsync(_api);

@@ -24,6 +24,34 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>A number kept in its own file beside the other preferences; fallback when missing or unreadable.</summary>
+    private static double LoadNumberPreference(string fileName, double fallback)
+    {
+        try
+        {
+            var path = Path.Combine(Path.GetDirectoryName(RestoreLastSessionPreferencePath)!, fileName);
+            return File.Exists(path) && double.TryParse(File.ReadAllText(path).Trim(), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : fallback;
+        }
+        catch
+        {
+            return fallback;
+        }
+    }
+
+    private static void SaveNumberPreference(string fileName, double value)
+    {
+        try
+        {
+            var folder = Path.GetDirectoryName(RestoreLastSessionPreferencePath)!;
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, fileName), value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+        catch
+        {
+        }
+    }
+
     /// <summary>On unless the file holds exactly "0".</summary>
     private static bool LoadRestoreLastSessionPreference()
     {

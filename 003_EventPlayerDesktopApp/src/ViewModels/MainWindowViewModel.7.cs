@@ -117,11 +117,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             pads.Bank1.FadeSeconds = value;
             pads.Bank2.FadeSeconds = value;
         }
+        // Auto-play crossfades at the same length.
+        if (AutoPlay is not null)
+            AutoPlay.CrossfadeSeconds = value;
+        SaveNumberPreference("fade-seconds.txt", value);
         OnPropertyChanged(nameof(FadeSecondsText));
     }
 
     partial void OnBalanceAnimationSecondsChanged(double value)
     {
+        SaveNumberPreference("balance-animation-seconds.txt", value);
         OnPropertyChanged(nameof(BalanceAnimationText));
     }
 
