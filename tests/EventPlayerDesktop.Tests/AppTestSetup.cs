@@ -17,7 +17,8 @@ public static class AppTestSetup
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
-        return AppBuilder.Configure<EventPlayerDesktop.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<EventPlayerDesktop.App.App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
     /// <summary>The app's settings folder, as the view models compute it.</summary>

@@ -717,6 +717,24 @@ public partial class AccountViewModel : ObservableObject
 
             PrepareRegisterStep3();
         }
+        else if (RegisterStep == 3)
+        {
+            // The password is checked here and again on finishing; the account itself is created
+            // when step 4 finishes.
+            if (RegisterPassword.Length < 6)
+            {
+                SetAuthError("auth_error_password_short");
+                return;
+            }
+
+            if (RegisterPassword != RegisterConfirm)
+            {
+                SetAuthError("auth_error_password_mismatch");
+                return;
+            }
+
+            RegisterStep = 4;
+        }
     }
 
     /// <summary>
