@@ -417,15 +417,8 @@ public partial class AccountViewModel : ObservableObject
             return;
         }
 
-        if (RegisterPassword.Length < 6)
+        if (!CheckRegisterPasswords())
         {
-            SetAuthError("auth_error_password_short");
-            return;
-        }
-
-        if (RegisterPassword != RegisterConfirm)
-        {
-            SetAuthError("auth_error_password_mismatch");
             return;
         }
 
@@ -721,20 +714,28 @@ public partial class AccountViewModel : ObservableObject
         {
             // The password is checked here and again on finishing; the account itself is created
             // when step 4 finishes.
-            if (RegisterPassword.Length < 6)
+            if (CheckRegisterPasswords())
             {
-                SetAuthError("auth_error_password_short");
-                return;
+                RegisterStep = 4;
             }
-
-            if (RegisterPassword != RegisterConfirm)
-            {
-                SetAuthError("auth_error_password_mismatch");
-                return;
-            }
-
-            RegisterStep = 4;
         }
+    }
+
+    private bool CheckRegisterPasswords()
+    {
+        if (RegisterPassword.Length < 6)
+        {
+            SetAuthError("auth_error_password_short");
+            return false;
+        }
+
+        if (RegisterPassword != RegisterConfirm)
+        {
+            SetAuthError("auth_error_password_mismatch");
+            return false;
+        }
+
+        return true;
     }
 
     /// <summary>
