@@ -148,6 +148,19 @@ public class AccountTests(StandInServerFixture server)
     }
 
     [AvaloniaFact]
+    public async Task TheAccountPanelShowsTheBoundDevicesWithTheirUnbindButtons()
+    {
+        var (vm, _, _) = await RegisteredAsync();
+        var window = new Avalonia.Controls.Window { Content = new EventPlayerDesktop.App.Views.AccountPanel { DataContext = vm }, Width = 560, Height = 900 };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var unbind = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Avalonia.Controls.Button>()
+            .Single(b => b.Content as string == "解绑");
+        Assert.Same(vm.RevokeDeviceCommand, unbind.Command);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task LogoutClearsTheSessionAndDeleteRemovesTheAccount()
     {
         var (vm, account, sessionPath) = await RegisteredAsync();

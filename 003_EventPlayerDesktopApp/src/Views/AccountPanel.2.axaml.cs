@@ -76,7 +76,11 @@ public partial class AccountPanel : UserControl
 
         // The path climbs to the enclosing list's data context, because the row's context is the
         // device, not the panel's view model.
-        unbindButton[!Button.CommandProperty] = new Binding(commandPath);
+        // A binding built in code has no XAML namespaces, so the $parent[...] type is resolved here.
+        unbindButton[!Button.CommandProperty] = new Binding(commandPath)
+        {
+            TypeResolver = (_, name) => name == nameof(ListBox) ? typeof(ListBox) : typeof(ItemsControl)
+        };
         // An empty binding passes the row's own data item, so the command receives the device to
         // unbind.
         unbindButton[!Button.CommandParameterProperty] = new Binding();
