@@ -86,9 +86,12 @@ public class SettingsTests
     {
         using (var vm = new MainWindowViewModel())
         {
-            Assert.Equal("设置", LocalizationService.Instance["settings_title"]);
+            // A {loc:Tr} binding in an open view follows the switch.
+            var label = new Avalonia.Controls.TextBlock();
+            label.Bind(Avalonia.Controls.TextBlock.TextProperty, (Avalonia.Data.IBinding)new TrExtension("settings_title").ProvideValue(null!));
+            Assert.Equal("设置", label.Text);
             vm.SetLanguageCommand.Execute("en");
-            Assert.Equal("Settings", LocalizationService.Instance["settings_title"]);
+            Assert.Equal("Settings", label.Text);
             vm.SetLanguageCommand.Execute("zh-TW");
             Assert.Equal("設定", LocalizationService.Instance["settings_title"]);
         }

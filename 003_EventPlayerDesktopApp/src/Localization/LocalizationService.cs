@@ -9,8 +9,8 @@ namespace EventPlayerDesktop.App.Localization;
 
 /// <summary>
 /// The app's string tables (zh-CN, zh-TW, en; embedded JSON) and the current language. Bindings
-/// made by <see cref="TrExtension"/> go through the indexer, so a language switch updates every
-/// open view at once.
+/// made by <see cref="TrExtension"/> follow <see cref="Language"/>, so a language switch updates
+/// every open view at once.
 /// </summary>
 public sealed class LocalizationService : INotifyPropertyChanged
 {
@@ -64,7 +64,6 @@ public sealed class LocalizationService : INotifyPropertyChanged
         Language = resolved;
         if (!changed)
             return;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Language)));
         LanguageChanged?.Invoke(this, EventArgs.Empty);
     }

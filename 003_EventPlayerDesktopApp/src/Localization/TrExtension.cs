@@ -1,12 +1,13 @@
 using System;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
 namespace EventPlayerDesktop.App.Localization;
 
 /// <summary>
-/// <c>{loc:Tr key}</c> or <c>{loc:Tr Key=key}</c>: a one-way binding to the key's text, so it
-/// follows language switches.
+/// <c>{loc:Tr key}</c> or <c>{loc:Tr Key=key}</c>: a one-way binding on the current language that
+/// yields the key's text, so it follows language switches.
 /// </summary>
 public sealed class TrExtension : MarkupExtension
 {
@@ -19,5 +20,13 @@ public sealed class TrExtension : MarkupExtension
     public string Key { get; set; } = string.Empty;
 
     public override object ProvideValue(IServiceProvider serviceProvider)
-        => new Binding($"[{Key}]") { Source = LocalizationService.Instance, Mode = BindingMode.OneWay };
+    {
+        var key = Key;
+        return new Binding(nameof(LocalizationService.Language))
+        {
+            Source = LocalizationService.Instance,
+            Mode = BindingMode.OneWay,
+            Converter = new FuncValueConverter<string, string>(_ => LocalizationService.Instance[key]),
+        };
+    }
 }
