@@ -17,6 +17,8 @@ public static class AppTestSetup
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        // Tests wait on the UI thread while decks play; spare pool threads keep their timers on time.
+        ThreadPool.SetMinThreads(16, 16);
         return AppBuilder.Configure<EventPlayerDesktop.App.App>().UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
