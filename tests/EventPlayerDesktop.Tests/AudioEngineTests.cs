@@ -26,16 +26,6 @@ public sealed class AudioEngineTests : IDisposable
         _decks.Dispose();
     }
 
-    private static bool WaitFor(Func<bool> condition, int timeoutMs = 4000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < until)
-        {
-            if (condition()) return true;
-            Thread.Sleep(20);
-        }
-        return condition();
-    }
 
     private IDeck LoadTone(int deck, double seconds, double amplitude = 0.5)
     {
@@ -58,8 +48,8 @@ public sealed class AudioEngineTests : IDisposable
         Assert.Equal(DeckPlaybackState.Loaded, deck.State);
         Assert.Equal(0.6, deck.Duration.TotalSeconds, 2);
         deck.Play();
-        Assert.True(WaitFor(() => deck.Position > TimeSpan.FromMilliseconds(150)));
-        Assert.True(WaitFor(() => deck.State == DeckPlaybackState.Ended));
+        Assert.True(TestFiles.WaitFor(() => deck.Position > TimeSpan.FromMilliseconds(150)));
+        Assert.True(TestFiles.WaitFor(() => deck.State == DeckPlaybackState.Ended));
         Assert.Throws<FileNotFoundException>(() => deck.Load(Path.Combine(_folder, "missing.wav")));
     }
 
@@ -68,7 +58,7 @@ public sealed class AudioEngineTests : IDisposable
     {
         var deck = LoadTone(1, 4);
         deck.Play();
-        Assert.True(WaitFor(() => deck.Position > TimeSpan.FromMilliseconds(100)));
+        Assert.True(TestFiles.WaitFor(() => deck.Position > TimeSpan.FromMilliseconds(100)));
         deck.Pause();
         var paused = deck.Position;
         Thread.Sleep(200);
@@ -94,9 +84,9 @@ public sealed class AudioEngineTests : IDisposable
         var deck = LoadTone(2, 4);
         deck.Volume = 1;
         deck.Play();
-        Assert.True(WaitFor(() => deck.RmsLevel > 0.3f));
+        Assert.True(TestFiles.WaitFor(() => deck.RmsLevel > 0.3f));
         deck.FadeTo(0, TimeSpan.FromMilliseconds(300));
-        Assert.True(WaitFor(() => deck.Volume < 0.01f && deck.RmsLevel < 0.01f, 2000));
+        Assert.True(TestFiles.WaitFor(() => deck.Volume < 0.01f && deck.RmsLevel < 0.01f, 2000));
     }
 
     [Fact]
@@ -105,16 +95,16 @@ public sealed class AudioEngineTests : IDisposable
         var deck = LoadTone(0, 4);
         Assert.Equal(0f, _engine.MasterPeakLevel);
         deck.Play();
-        Assert.True(WaitFor(() => _engine.MasterLeftPeakLevel > 0.2f && _engine.MasterRightPeakLevel > 0.2f));
-        Assert.True(WaitFor(() => _engine.GetMasterSpectrum().Max() > 0.2f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterLeftPeakLevel > 0.2f && _engine.MasterRightPeakLevel > 0.2f));
+        Assert.True(TestFiles.WaitFor(() => _engine.GetMasterSpectrum().Max() > 0.2f));
 
         _engine.OutputBalance = 200; // full right: the left-side decks (1 and 3) fall silent
-        Assert.True(WaitFor(() => _engine.MasterPeakLevel == 0f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterPeakLevel == 0f));
         _engine.OutputBalance = 100;
-        Assert.True(WaitFor(() => _engine.MasterPeakLevel > 0.2f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterPeakLevel > 0.2f));
 
         deck.Stop();
-        Assert.True(WaitFor(() => _engine.MasterPeakLevel == 0f && _engine.MasterRmsLevel == 0f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterPeakLevel == 0f && _engine.MasterRmsLevel == 0f));
         _engine.MasterVolume = 3;
         Assert.Equal(1f, _engine.MasterVolume);
     }
@@ -127,10 +117,10 @@ public sealed class AudioEngineTests : IDisposable
         deck.Play();
         // Channel 2 is an odd index (right side of the meter); 12 clamps to the last channel, 8.
         engine.SetRoutes([new AudioSlotRoute("T1", "ASIO", engine.DriverName, LeftChannel: 2, RightChannel: 12)]);
-        Assert.True(WaitFor(() => _engine.MasterRightPeakLevel > 0.2f));
-        Assert.True(WaitFor(() => _engine.MasterLeftPeakLevel == 0f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterRightPeakLevel > 0.2f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterLeftPeakLevel == 0f));
         engine.SetRoutes([new AudioSlotRoute("t1", "ASIO", engine.DriverName, ChannelOffset: 2)]);
-        Assert.True(WaitFor(() => _engine.MasterLeftPeakLevel > 0.2f && _engine.MasterRightPeakLevel > 0.2f));
+        Assert.True(TestFiles.WaitFor(() => _engine.MasterLeftPeakLevel > 0.2f && _engine.MasterRightPeakLevel > 0.2f));
     }
 
     [Fact]

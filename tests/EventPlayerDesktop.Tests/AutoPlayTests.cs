@@ -31,16 +31,6 @@ public sealed class AutoPlayTests : IDisposable
     private static TrackInfo Track(string path, double start = 0, double end = 0)
         => new(path, Path.GetFileNameWithoutExtension(path), Start: TimeSpan.FromSeconds(start), End: TimeSpan.FromSeconds(end));
 
-    private static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < until)
-        {
-            if (condition()) return true;
-            Thread.Sleep(20);
-        }
-        return condition();
-    }
 
     private AutoPlayEngine Engine(params TrackInfo[] tracks)
     {
@@ -55,11 +45,11 @@ public sealed class AutoPlayTests : IDisposable
         using var engine = Engine(Track(Wav("a", 1)), Track(Wav("b", 1)));
         engine.Start();
         Assert.Equal(AutoPlayState.Playing, engine.State);
-        Assert.True(WaitFor(() => engine.State == AutoPlayState.Crossfading));
+        Assert.True(TestFiles.WaitFor(() => engine.State == AutoPlayState.Crossfading));
         Assert.True(_decks.Decks[0].State == DeckPlaybackState.Playing && _decks.Decks[1].State == DeckPlaybackState.Playing, "both decks sound during the crossfade");
-        Assert.True(WaitFor(() => engine.ActiveDeckIndex == 1 && engine.State == AutoPlayState.Playing));
+        Assert.True(TestFiles.WaitFor(() => engine.ActiveDeckIndex == 1 && engine.State == AutoPlayState.Playing));
         Assert.Equal("b", engine.Current!.Title);
-        Assert.True(WaitFor(() => engine.State == AutoPlayState.Ended));
+        Assert.True(TestFiles.WaitFor(() => engine.State == AutoPlayState.Ended));
     }
 
     [Fact]
@@ -87,7 +77,7 @@ public sealed class AutoPlayTests : IDisposable
         Assert.Equal("c", engine.Current!.Title);
         var standby = _decks.Decks[1 - engine.ActiveDeckIndex];
         Assert.Equal("a", standby.Track!.Title);
-        Assert.True(WaitFor(() => engine.Current!.Title == "a" && engine.State == AutoPlayState.Playing));
+        Assert.True(TestFiles.WaitFor(() => engine.Current!.Title == "a" && engine.State == AutoPlayState.Playing));
     }
 
     [Fact]
@@ -101,7 +91,7 @@ public sealed class AutoPlayTests : IDisposable
         var before = _decks.Decks[0].Position;
         engine.PlayFrom(ranged);
         Assert.True(_decks.Decks[0].Position >= before, "the playing track is not restarted");
-        Assert.True(WaitFor(() => engine.Current!.Title == "z"), "the out point ends the track at 3 s");
+        Assert.True(TestFiles.WaitFor(() => engine.Current!.Title == "z"), "the out point ends the track at 3 s");
     }
 
     [Fact]

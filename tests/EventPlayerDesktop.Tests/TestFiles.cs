@@ -10,6 +10,18 @@ internal static class TestFiles
         return path;
     }
 
+    /// <summary>Polls until the condition holds or the time is up (the decks run on their own thread).</summary>
+    public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < until)
+        {
+            if (condition()) return true;
+            Thread.Sleep(20);
+        }
+        return condition();
+    }
+
     /// <summary>A stereo sine (or silence with frequency 0) at the given amplitude.</summary>
     public static string WriteWav(string path, double seconds, double frequency = 440, double amplitude = 0.5, int sampleRate = 48000)
     {

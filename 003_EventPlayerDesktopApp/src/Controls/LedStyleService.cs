@@ -7,9 +7,6 @@ namespace EventPlayerDesktop.App.Controls;
 /// <summary>One LED meter look: lit colours for the low, mid and top zones, and the unlit colour per theme.</summary>
 public sealed record LedStyleOption(int Id, string Name, Color Low, Color Mid, Color High, Color OffDark, Color OffLight)
 {
-    public IBrush LowBrush => new SolidColorBrush(Low);
-    public IBrush MidBrush => new SolidColorBrush(Mid);
-    public IBrush HighBrush => new SolidColorBrush(High);
     public Color Off => AppTheme.IsLight ? OffLight : OffDark;
     public bool IsSelected => LedStyleService.Current.Id == Id;
 }
