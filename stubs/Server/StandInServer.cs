@@ -94,8 +94,6 @@ public sealed class StandInServer
         });
         app.MapGet($"/sfx/{PackName}.manifest.json", (HttpRequest request) => Results.Text(s._manifest.Replace("{base}", BaseUrl(request)), "application/json"));
         app.MapGet($"/sfx/{PackName}.zip", () => Results.File(s._packZip, "application/zip", enableRangeProcessing: true));
-        if (Environment.GetEnvironmentVariable("EP_STANDIN_TEST_HOOKS") == "1")
-            app.MapPost("/test/orders/{no}/paid", (string no) => s.MarkPaid(no));
         return app;
     }
 
@@ -318,12 +316,13 @@ public sealed class StandInServer
                 : Results.NotFound(new { message = "订单不存在" });
     }
 
-    private IResult MarkPaid(string no)
+    /// <summary>Marks an order paid, as billing would; no route reaches it, only a test's own call (run in-process).</summary>
+    public bool MarkPaid(string no)
     {
         lock (_gate)
         {
             if (!_orders.TryGetValue(no, out var order))
-                return Results.NotFound();
+                return false;
             order.IsPaid = true;
             var user = _users.FirstOrDefault(u => u.Id == order.UserId);
             if (user is not null)
@@ -338,7 +337,7 @@ public sealed class StandInServer
                 };
                 user.ExpireDate = expires.ToString("yyyy-MM-dd HH:mm:ss");
             }
-            return Results.Ok(new { message = "marked paid" });
+            return true;
         }
     }
 

@@ -84,8 +84,7 @@ public class ApiClientTests(StandInServerFixture server)
         Assert.Equal((true, false), (status.Ok, status.IsPaid));
         Assert.False((await api.GetProfileAsync()).Session!.IsPaid);
 
-        using var http = new HttpClient();
-        (await http.PostAsync($"{server.BaseUrl}/test/orders/{order.OutTradeNo}/paid", null)).EnsureSuccessStatusCode();
+        Assert.True(server.Server.MarkPaid(order.OutTradeNo));
         Assert.True((await api.CheckWechatOrderAsync(order.OutTradeNo)).IsPaid);
         Assert.True((await api.GetProfileAsync()).Session!.IsPaid);
     }

@@ -7,7 +7,8 @@ namespace EventPlayerDesktop.Tests;
 
 /// <summary>
 /// Starts the stand-in backend/CDN (stubs/Server) in-process on a free loopback port and points
-/// ApiClient and the pack installer at it through their EP_ settings.
+/// ApiClient and the pack installer at it through their EP_ settings. <see cref="Server"/> is the
+/// instance itself, so a test can read codes or mark an order paid by calling it directly.
 /// </summary>
 public sealed class StandInServerFixture : IAsyncLifetime
 {
@@ -24,7 +25,6 @@ public sealed class StandInServerFixture : IAsyncLifetime
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         BaseUrl = $"http://127.0.0.1:{port}";
-        Environment.SetEnvironmentVariable("EP_STANDIN_TEST_HOOKS", "1");
         _app = StandInServer.Build(["--urls", BaseUrl], Path.Combine(AppContext.BaseDirectory, "data"), out var server);
         Server = server;
         await _app.StartAsync();
