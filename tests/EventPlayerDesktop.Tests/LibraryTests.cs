@@ -29,6 +29,16 @@ public class LibraryTests
     private static IEnumerable<LibraryNodeViewModel> All(IEnumerable<LibraryNodeViewModel> nodes)
         => nodes.SelectMany(n => new[] { n }.Concat(All(n.Children)));
 
+    private static void CreatePlaylistOfABC(LibraryViewModel library, string name)
+    {
+        library.CreatePlaylistCommand.Execute(null);
+        library.NewPlaylistName = name;
+        library.ConfirmCreatePlaylistCommand.Execute(null);
+        library.SelectedNode = All(library.Nodes).Single(n => n.Name == name);
+        foreach (var title in new[] { "a", "b", "c" })
+            library.AddTrackToSelectedPlaylistCommand.Execute(new LibraryTrackViewModel(new LibraryTrack($"/m/{title}.wav", $"/m/{title}.wav", title)));
+    }
+
     [AvaloniaFact]
     public async Task ItunesImportBuildsTheTreeAndSearchFilters()
     {
@@ -71,12 +81,7 @@ public class LibraryTests
     {
         var db = Path.Combine(TestFiles.NewFolder(), "library.db");
         var library = NewLibrary(db);
-        library.CreatePlaylistCommand.Execute(null);
-        library.NewPlaylistName = "Gala Evening";
-        library.ConfirmCreatePlaylistCommand.Execute(null);
-        library.SelectedNode = All(library.Nodes).Single(n => n.Name == "Gala Evening");
-        foreach (var name in new[] { "a", "b", "c" })
-            library.AddTrackToSelectedPlaylistCommand.Execute(new LibraryTrackViewModel(new LibraryTrack($"/m/{name}.wav", $"/m/{name}.wav", name)));
+        CreatePlaylistOfABC(library, "Gala Evening");
 
         library.SelectedNode = All(library.Nodes).Single(n => n.Name == "Gala Evening");
         library.SelectedTrack = library.Tracks[2];
@@ -95,6 +100,23 @@ public class LibraryTests
         reopened.DeleteSelectedPlaylistCommand.Execute(null);
         reopened.ConfirmActionCommand.Execute(null);
         Assert.DoesNotContain(All(NewLibrary(db).Nodes), n => n.Name == "Gala Night");
+    }
+
+    [AvaloniaFact]
+    public void DragReorderIsTheOrderTheNodeAndAutoPlayPushUse()
+    {
+        var library = NewLibrary(Path.Combine(TestFiles.NewFolder(), "library.db"));
+        CreatePlaylistOfABC(library, "Set");
+
+        library.MoveTrackToIndex(library.Tracks[0], 2);
+        library.SelectedNode = library.Nodes[0];
+        library.SelectedNode = All(library.Nodes).Single(n => n.Name == "Set");
+        Assert.Equal(["b", "c", "a"], library.Tracks.Select(t => t.Title));
+        IReadOnlyList<LibraryTrack>? pushed = null;
+        library.AddToAutoPlayConfirmed = (tracks, _, _) => pushed = tracks;
+        library.PushSelectedPlaylistToAutoPlayCommand.Execute(null);
+        library.ConfirmAddToAutoPlayCommand.Execute(null);
+        Assert.Equal(["b", "c", "a"], pushed!.Select(t => t.Title));
     }
 
     [AvaloniaFact]

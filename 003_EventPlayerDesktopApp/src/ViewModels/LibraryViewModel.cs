@@ -811,9 +811,7 @@ public partial class LibraryViewModel : ObservableObject
         _allTracks.RemoveAt(sourceIndex);
         _allTracks.Insert(targetIndex, item);
         _repository.SaveOrder(id, _allTracks.Select(t => t.FilePath).ToList());
-        // Only the filter is reapplied here, not RebuildNodes, so the node's own Tracks list isn't
-        // updated by this reorder.
-        ApplyFilter();
+        RebuildNodes();
         StatusText = "Track order saved";
     }
 
@@ -842,7 +840,7 @@ public partial class LibraryViewModel : ObservableObject
         _allTracks.RemoveAt(sourceIndex);
         _allTracks.Insert(destination, item);
         _repository.SaveOrder(id, _allTracks.Select(t => t.FilePath).ToList());
-        ApplyFilter();
+        RebuildNodes();
         StatusText = "Track order saved";
     }
 
