@@ -91,18 +91,28 @@ public class AccountTests(StandInServerFixture server)
     }
 
     [AvaloniaFact]
-    public async Task ResetPasswordWithACodeThenLogInWithTheNewOne()
+    public async Task ResetFromTheLoginPageOrChangeFromTheProfileWithACodeThenLogInWithTheNewPassword()
     {
-        var (_, account, _) = await ApiClientTests.RegisterAsync(server);
-        var vm = NewAccount(out _);
-        vm.ShowResetPasswordCommand.Execute(null);
-        vm.ResetAccount = account;
-        await vm.SendCodeCommand.ExecuteAsync(null);
-        vm.ResetCode = server.Server.LastCode(account, "ResetPassword")!;
-        vm.ResetPassword = vm.ResetConfirm = "newpass9";
-        await vm.ResetPasswordCommand.ExecuteAsync(null);
-        Assert.False(vm.AuthErrorIsError, vm.AuthErrorText);
-        Assert.True((await new ApiClient().LoginAsync(account, "newpass9")).Ok);
+        async Task SetPasswordWithCodeAsync(AccountViewModel vm, string account, string password)
+        {
+            await vm.SendCodeCommand.ExecuteAsync(null);
+            vm.ResetCode = server.Server.LastCode(account, "ResetPassword")!;
+            vm.ResetPassword = vm.ResetConfirm = password;
+            await vm.ResetPasswordCommand.ExecuteAsync(null);
+            Assert.False(vm.AuthErrorIsError, vm.AuthErrorText);
+            Assert.True((await new ApiClient().LoginAsync(account, password)).Ok);
+            Assert.False((await new ApiClient().LoginAsync(account, "secret1")).Ok);
+        }
+
+        var (_, forgotten, _) = await ApiClientTests.RegisterAsync(server);
+        var resetPage = NewAccount(out _);
+        resetPage.ShowResetPasswordCommand.Execute(null);
+        resetPage.ResetAccount = forgotten;
+        await SetPasswordWithCodeAsync(resetPage, forgotten, "newpass9");
+
+        var (profile, account, _) = await RegisteredAsync();
+        profile.PrepareChangePasswordDialog();
+        await SetPasswordWithCodeAsync(profile, account, "changed7");
     }
 
     [AvaloniaFact]

@@ -947,9 +947,11 @@ public partial class AccountViewModel : ObservableObject
             return;
         }
 
-        // The reset page sends a "ResetPassword" code to the reset account; everywhere else sends
-        // a "Register" code to the registration account.
-        var account = IsResetPage ? NormalizeAccount(ResetAccount) : NormalizeAccount(RegisterAccount);
+        // The reset page and, when signed in, the change-password dialog send a "ResetPassword"
+        // code to the reset account; the register page sends a "Register" code to the
+        // registration account.
+        var resetting = IsResetPage || IsLoggedIn;
+        var account = resetting ? NormalizeAccount(ResetAccount) : NormalizeAccount(RegisterAccount);
 
         if (string.IsNullOrWhiteSpace(account))
         {
@@ -960,7 +962,7 @@ public partial class AccountViewModel : ObservableObject
         IsBusy = true;
         AuthErrorText = string.Empty;
 
-        var purpose = IsResetPage ? "ResetPassword" : "Register";
+        var purpose = resetting ? "ResetPassword" : "Register";
         var result = await _api.SendCodeAsync(account, purpose);
 
         IsBusy = false;
