@@ -1,6 +1,10 @@
+using System.IO.Compression;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using EventPlayerDesktop.Core.Network;
 using EventPlayerDesktop.Core.SoundEffects;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace EventPlayerDesktop.Tests;
 
@@ -19,6 +23,15 @@ public class ApiClientTests(StandInServerFixture server)
         var login = await api.RegisterAsync(account, password, "Nick", null, account, false, true);
         Assert.True(login.Ok, login.Message);
         return (api, account, login);
+    }
+
+    /// <summary>A loopback server of the test's own that answers every GET with <paramref name="answer"/>.</summary>
+    private static async Task<WebApplication> ServeAsync(Func<HttpRequest, IResult> answer)
+    {
+        var app = WebApplication.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
+        app.MapGet("/{**path}", answer);
+        await app.StartAsync();
+        return app;
     }
 
     [Fact]
@@ -87,6 +100,14 @@ public class ApiClientTests(StandInServerFixture server)
         Assert.True(server.Server.MarkPaid(order.OutTradeNo));
         Assert.True((await api.CheckWechatOrderAsync(order.OutTradeNo)).IsPaid);
         Assert.True((await api.GetProfileAsync()).Session!.IsPaid);
+
+        // A plan whose price the server leaves null reads as 0 fen instead of failing the list.
+        await using var other = await ServeAsync(_ => Results.Text("""{"plans":[{"plan":"trial","amountFen":null}]}""", "application/json"));
+        Environment.SetEnvironmentVariable("EP_API_BASE_URL", other.Urls.First());
+        try { plans = await new ApiClient().GetPlansAsync(); }
+        finally { Environment.SetEnvironmentVariable("EP_API_BASE_URL", server.BaseUrl); }
+        Assert.True(plans.Ok, plans.Message);
+        Assert.Equal(0, Assert.Single(plans.Plans).AmountFen);
     }
 
     [Fact]
@@ -141,5 +162,41 @@ public class ApiClientTests(StandInServerFixture server)
         File.WriteAllBytes(Path.Combine(work, "EventPlayer-SoundEffects-v1.zip.part"), new byte[100_000]);
         await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallAsync(TestFiles.NewFolder(), work));
         Assert.False(File.Exists(Path.Combine(work, "EventPlayer-SoundEffects-v1.zip.part")));
+    }
+
+    [Fact]
+    public async Task AnErrorReplyKeepsThePartialDownloadAndFilesInASubfolderInstall()
+    {
+        var wav = File.ReadAllBytes(TestFiles.WriteWav(Path.Combine(TestFiles.NewFolder(), "cheer.wav"), 0.2));
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        using (var entry = zip.CreateEntry("crowd/cheer.wav").Open())
+            entry.Write(wav);
+        var bytes = buffer.ToArray();
+        var available = false;
+        await using var cdn = await ServeAsync(request => request.Path.Value!.EndsWith(".json")
+            ? Results.Json(new
+            {
+                packVersion = 1,
+                pack = new { url = $"{request.Scheme}://{request.Host}/pack.zip", size = bytes.Length, sha256 = Convert.ToHexString(SHA256.HashData(bytes)) },
+                files = new[] { new { fileName = "crowd/cheer.wav", sha256 = Convert.ToHexString(SHA256.HashData(wav)) } },
+            })
+            : available ? Results.File(bytes, "application/zip", enableRangeProcessing: true) : Results.StatusCode(503));
+        var (target, work) = (TestFiles.NewFolder(), TestFiles.NewFolder());
+        var part = Path.Combine(work, "EventPlayer-SoundEffects-v1.zip.part");
+        File.WriteAllBytes(part, bytes[..100]);
+        var installer = new SoundEffectPackInstaller(_ => Task.FromResult(true));
+        Environment.SetEnvironmentVariable("EP_SFX_CDN_BASE", cdn.Urls.First());
+        try
+        {
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallAsync(target, work));
+            Assert.Contains("503", error.Message);
+            Assert.Equal(100, new FileInfo(part).Length);
+
+            available = true;
+            Assert.Equal((1, 0), await installer.InstallAsync(target, work));
+            Assert.Equal(wav, File.ReadAllBytes(Path.Combine(target, "crowd", "cheer.wav")));
+        }
+        finally { Environment.SetEnvironmentVariable("EP_SFX_CDN_BASE", server.BaseUrl + "/sfx"); }
     }
 }

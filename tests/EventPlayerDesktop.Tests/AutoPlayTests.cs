@@ -106,6 +106,37 @@ public sealed class AutoPlayTests : IDisposable
     }
 
     [Fact]
+    public void AStopWithFadeInTheFadeInRestoresTheWholeVolumeAndNextWaitsForANewStart()
+    {
+        using var engine = Engine(Track(Wav("a", 5)), Track(Wav("b", 5)));
+        engine.Crossfade = TimeSpan.FromSeconds(1);
+        _decks.Decks[0].Volume = 0.9f;
+        engine.Start();
+        Thread.Sleep(300);
+        engine.StopWithFade();
+        engine.Next();
+        Assert.Equal(("a", AutoPlayState.Stopped), (engine.Current!.Title, engine.State));
+        Assert.True(TestFiles.WaitFor(() => _decks.Decks.All(d => d.State != DeckPlaybackState.Playing)));
+        Assert.Equal(AutoPlayState.Stopped, engine.State);
+        Assert.Equal(0.9f, _decks.Decks[0].Volume, 2);
+    }
+
+    [Fact]
+    public void APauseInACrossfadeHoldsItUntilResumed()
+    {
+        using var engine = Engine(Track(Wav("a", 3)), Track(Wav("b", 3)));
+        engine.Crossfade = TimeSpan.FromSeconds(1);
+        engine.Start();
+        Assert.True(TestFiles.WaitFor(() => engine.State == AutoPlayState.Crossfading));
+        engine.Pause();
+        Thread.Sleep(1200);
+        engine.Resume();
+        Thread.Sleep(200);
+        Assert.Equal(AutoPlayState.Crossfading, engine.State);
+        Assert.Equal(DeckPlaybackState.Playing, _decks.Decks[0].State);
+    }
+
+    [Fact]
     public void ShuffleKeepsEveryTrack()
     {
         var tracks = Enumerable.Range(0, 8).Select(i => Track(Wav($"s{i}", 5))).ToArray();

@@ -448,7 +448,7 @@ public sealed class ApiClient
     /// also means unknown.
     /// </summary>
     private static long GetLong(JsonElement element, string name)
-        => element.TryGetProperty(name, out var item) && item.TryGetInt64(out var value) ? value : 0;
+        => element.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.Number && item.TryGetInt64(out var value) ? value : 0;
 
     /// <summary>
     /// Only JSON true or a string parsing as "true" in any case gives true. Numbers such as 1, null

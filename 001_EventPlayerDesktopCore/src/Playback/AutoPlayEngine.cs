@@ -19,8 +19,10 @@ public sealed class AutoPlayEngine : IDisposable
   private IDeck _standby;
   private TimeSpan _crossfade = TimeSpan.FromSeconds(5);
   private DateTime _crossfadeStarted;
+  private DateTime _pausedAt;
   private bool _crossfading;
   private CancellationTokenSource? _startFadeCts;
+  private Task? _startFadeRamp;
   private IDeck? _startFadeDeck;
   private bool _playing;
   private bool _loop;
@@ -131,6 +133,7 @@ public sealed class AutoPlayEngine : IDisposable
         return;
       _playing = false;
       _state = AutoPlayState.Paused;
+      _pausedAt = DateTime.UtcNow;
       _active.Pause();
       if (_crossfading)
         _standby.Pause();
@@ -145,6 +148,8 @@ public sealed class AutoPlayEngine : IDisposable
         return;
       _playing = true;
       _state = _crossfading ? AutoPlayState.Crossfading : AutoPlayState.Playing;
+      // The decks' fades stood still while paused, so the crossfade clock does too.
+      _crossfadeStarted += DateTime.UtcNow - _pausedAt;
       _active.Play();
       if (_crossfading)
         _standby.Play();
@@ -182,6 +187,13 @@ public sealed class AutoPlayEngine : IDisposable
       // Otherwise the next start would begin silent.
       _fadeActiveVolume = _active.Volume;
       _fadeStandbyVolume = _standby.Volume;
+      // A start fade-in still ramping would keep raising the volume against this fade, so it is
+      // stopped and the volume it was heading for is the one restored.
+      if (_startFadeRamp is { IsCompleted: false } && ReferenceEquals(_startFadeDeck, _active))
+      {
+        _startFadeCts?.Cancel();
+        _fadeActiveVolume = _startFadeTargetVolume;
+      }
       var d = EffectiveCrossfade;
       _active.FadeTo(0f, d);
       _standby.FadeTo(0f, d);
@@ -202,7 +214,8 @@ public sealed class AutoPlayEngine : IDisposable
   {
     lock (_gate)
     {
-      if (!_playing && _state != AutoPlayState.Paused) return;
+      // A stop still fading out has ended the run, so Next and Previous wait for a new start.
+      if (_fadingOut || (!_playing && _state != AutoPlayState.Paused)) return;
       // A running crossfade is completed first so the decks match the queue position before it
       // moves again.
       if (_crossfading) FinishCrossfade();
@@ -229,7 +242,7 @@ public sealed class AutoPlayEngine : IDisposable
   {
     lock (_gate)
     {
-      if (!_playing && _state != AutoPlayState.Paused) return;
+      if (_fadingOut || (!_playing && _state != AutoPlayState.Paused)) return;
       if (_crossfading) FinishCrossfade();
       if (_state == AutoPlayState.Paused)
       {
@@ -355,7 +368,7 @@ public sealed class AutoPlayEngine : IDisposable
     var duration = EffectiveCrossfade;
     // At least 1 ms, so the progress division never divides by zero.
     var totalMs = Math.Max(1, duration.TotalMilliseconds);
-    _ = Task.Run(async () =>
+    _startFadeRamp = Task.Run(async () =>
     {
       try
       {

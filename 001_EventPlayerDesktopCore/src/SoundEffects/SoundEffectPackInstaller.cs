@@ -50,9 +50,11 @@ public sealed class SoundEffectPackInstaller
 
         // 2) 整包下载（HTTP Range 续传到 .part，断网中断可接着下）
         string partFile = Path.Combine(workDir, $"EventPlayer-SoundEffects-v{manifest.PackVersion}.zip.part");
-        // The free-space check adds a fixed 16 MB margin. For example, a 100 MB bundle needs about
-        // 116 MB free near targetDir.
-        EnsureFreeSpace(targetDir, manifest.Size + 16 * 1024 * 1024); // zip + 解压 + 余量
+        // The zip and its extraction go to workDir, the copies to targetDir; each check adds a fixed
+        // 16 MB margin. For example, a 100 MB bundle needs about 216 MB free near workDir and 116 MB
+        // near targetDir.
+        EnsureFreeSpace(workDir, 2 * manifest.Size + 16 * 1024 * 1024); // zip + 解压 + 余量
+        EnsureFreeSpace(targetDir, manifest.Size + 16 * 1024 * 1024);
         await DownloadWithResumeAsync(manifest.Url, partFile, manifest.Size, progress, cancellationToken).ConfigureAwait(false);
 
         // 3) 整包 SHA-256 校验
@@ -136,6 +138,7 @@ public sealed class SoundEffectPackInstaller
                 skipped++;
                 continue;
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             File.Copy(Path.Combine(staging, name), dest, true);
             copied++;
         }
@@ -174,9 +177,10 @@ public sealed class SoundEffectPackInstaller
             .ConfigureAwait(false);
 
         // A 200 reply to a Range request carries the whole body, so the partial file is discarded
-        // and rewritten from zero. Appending that body would corrupt the zip.
+        // and rewritten from zero. Appending that body would corrupt the zip. An error reply keeps
+        // it for the next run.
         bool resumed = response.StatusCode == HttpStatusCode.PartialContent && existing > 0;
-        if (!resumed && existing > 0)
+        if (!resumed && existing > 0 && response.IsSuccessStatusCode)
         {
             TryDelete(partFile);
             existing = 0;
@@ -305,7 +309,7 @@ public sealed record SoundEffectPackManifest(int PackVersion, long Size, string 
     /// shortcut in DownloadWithResumeAsync.
     /// </summary>
     private static long GetLong(JsonElement element, string name)
-        => element.TryGetProperty(name, out JsonElement v) && v.TryGetInt64(out long n) ? n : 0;
+        => element.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out long n) ? n : 0;
     private static int GetInt(JsonElement element, string name)
-        => element.TryGetProperty(name, out JsonElement v) && v.TryGetInt32(out int n) ? n : 0;
+        => element.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : 0;
 }
