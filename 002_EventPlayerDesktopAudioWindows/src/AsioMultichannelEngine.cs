@@ -164,7 +164,9 @@ internal sealed class SlotRoutingMixer : ISampleProvider
         var last = _channels - 1;
         for (var slot=0; slot<_sources.Length; slot++)
         {
-            _sources[slot].Read(_temp.AsSpan(0, tempSamples));
+            var read = _sources[slot].Read(_temp.AsSpan(0, tempSamples));
+            // A short read leaves the previous slot's samples behind; they must not sound again.
+            _temp.AsSpan(read, tempSamples - read).Clear();
             // Indices are clamped again because a map may have been built for a different channel
             // count.
             var left = slot < map.Left.Length ? Math.Clamp(map.Left[slot], 0, last) : 0;

@@ -62,6 +62,7 @@ public sealed class RoutedAudioEngine : IAudioEngine
             .ToDictionary(g => g.Key, g => g.First().DisplayName);
         // Routes are grouped by device, so each device gets one bus. A null DeviceId and an empty
         // one fall into the same group, which opens the default endpoint.
+        var routed = new HashSet<WasapiDeck>();
         foreach (var group in routes.GroupBy(r => r.DeviceId ?? string.Empty).ToList())
         {
             var deviceId = string.IsNullOrEmpty(group.Key) ? null : group.Key;
@@ -69,10 +70,10 @@ public sealed class RoutedAudioEngine : IAudioEngine
             var buffer = bufferMs;
             var inputs = new List<(ISampleProvider provider, int offset)>();
             foreach (var route in group)
-                if (bySlot.TryGetValue(route.Slot, out var deck))
+                if (bySlot.TryGetValue(route.Slot, out var deck) && routed.Add(deck))
                 {
-                    // The same tone provider is reused per deck, so a deck routed to two devices
-                    // shares one tone stage.
+                    // A deck feeds only the first device it is routed to: two buses pulling its one
+                    // stream on their own threads would each get every other chunk.
                     ISampleProvider provider = GetTone(deck);
                     if (provider.WaveFormat.SampleRate != sr)
                         provider = new WdlResamplingSampleProvider(provider, sr);
@@ -215,7 +216,7 @@ public sealed class RoutedAudioEngine : IAudioEngine
             else provider = new ChannelBusSampleProvider(format, inputs);
             _volume = new VolumeSampleProvider(provider) { Volume = .8f };
             // The spectrum taps the signal after the volume stage. It is only built for stereo,
-            // and it is never inserted into the playback chain.
+            // where it is the end of the playback chain, so it sees what the device plays.
             Spectrum = channels == 2 ? new SpectrumSampleProvider(_volume) : null;
         }
 
@@ -241,7 +242,7 @@ public sealed class RoutedAudioEngine : IAudioEngine
                     _player = new WasapiOut(_device, _backend.Equals("WASAPI_EXCLUSIVE", StringComparison.OrdinalIgnoreCase) ? AudioClientShareMode.Exclusive : AudioClientShareMode.Shared, true, Math.Clamp(_bufferMs, 20, 1000));
                     break;
             }
-            _player.Init(_volume.ToWaveProvider());
+            _player.Init(((ISampleProvider?)Spectrum ?? _volume).ToWaveProvider());
         }
 
         public void SetVolume(float volume) => _volume.Volume = volume;
