@@ -71,7 +71,7 @@ public partial class MainWindow : Window, Views.IDragGhostHost
             double arc = Math.Clamp(distance * 0.3, 60, 240);
             // The landing size never grows past the start tile and never drops below 40, unless
             // the tile itself is smaller.
-            double endTileSizeClamp = Math.Clamp(Math.Min(to.Width, tile), 40, tile);
+            double endTileSizeClamp = Math.Clamp(Math.Min(to.Width, tile), Math.Min(40, tile), tile);
 
             var scale = (ScaleTransform)tileVisual.RenderTransform!;
             var sw = Stopwatch.StartNew();

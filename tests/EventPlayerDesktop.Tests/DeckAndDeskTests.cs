@@ -51,7 +51,23 @@ public class DeckAndDeskTests
 
         deck.FadeInCommand.Execute(null);
         Assert.True(deck.IsPlaying);
-        Assert.True(await WaitFor(() => deck.RmsLevel > 0.2, deck));
+        Assert.True(await WaitFor(() => deck.RmsLevel > 0.2 && deck.Volume > 0.79, deck));
+
+        // Pause and play during a fade-out take over from it: it neither stops the deck nor keeps it quiet.
+        var fading = deck.FadeOutCommand.ExecuteAsync(null);
+        deck.TogglePlayPauseCommand.Execute(null);
+        deck.TogglePlayPauseCommand.Execute(null);
+        await fading;
+        await Task.Delay(500);
+        deck.Refresh();
+        Assert.Equal((true, 0.8), (deck.IsPlaying, Math.Round(deck.Volume, 2)));
+
+        // A second fade-out press still ends at the volume the first one started from.
+        var first = deck.FadeOutCommand.ExecuteAsync(null);
+        await Task.Delay(150);
+        await deck.FadeOutCommand.ExecuteAsync(null);
+        await first;
+        Assert.Equal((true, 0.8), (deck.IsStopped, Math.Round(deck.Volume, 2)));
     }
 
     [AvaloniaFact]
@@ -125,5 +141,8 @@ public class DeckAndDeskTests
         using var third = new MainWindowViewModel();
         Assert.NotEqual(nameof(DeckPlaybackState.Loaded), third.Decks[2].StateText);
         third.RestoreLastSession = true;
+        var broken = Path.Combine(TestFiles.NewFolder(), "broken.wav");
+        File.WriteAllText(broken, "not audio");
+        Assert.False(third.Decks[0].RestoreSession(broken, 1, 0.5, 0.5));
     }
 }

@@ -42,6 +42,15 @@ public class PadsTests(StandInServerFixture server)
             await vm.Pads.Bank1.FadeOutCommand.ExecuteAsync(null);
             Assert.False(vm.Pads.Bank1.IsPlaying);
 
+            // A pad triggered while a fade-out runs keeps playing past the fade's end.
+            pad.TriggerCommand.Execute(null);
+            var fading = vm.Pads.Bank1.FadeOutCommand.ExecuteAsync(null);
+            pad.TriggerCommand.Execute(null);
+            await fading;
+            await Task.Delay(300);
+            vm.Pads.Refresh();
+            Assert.True(vm.Pads.Bank1.IsPlaying);
+
             pad.Label = "Horn!";
             vm.Pads.Bank1.Volume = 0.5;
         }

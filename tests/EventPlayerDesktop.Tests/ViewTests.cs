@@ -1,5 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using EventPlayerDesktop.App;
 using EventPlayerDesktop.App.ViewModels;
 
@@ -38,6 +43,34 @@ public class ViewTests
         }
         Assert.True(window.IsVisible);
         vm.AutoPlay.ClearCommand.Execute(null);
+        window.CloseForUpdate();
+    }
+
+    [AvaloniaFact]
+    public async Task ACoverFliesFromASmallTileAndAClickedTrackIsNotDraggedByALaterPress()
+    {
+        using var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        await window.FlyCoverAsync(null, new Rect(10, 10, 30, 30), new Rect(300, 300, 120, 120), TimeSpan.FromMilliseconds(40));
+
+        var wav = TestFiles.WriteWav(Path.Combine(TestFiles.NewFolder(), "row.wav"), 1);
+        vm.Library.Tracks.Add(new LibraryTrackViewModel(new EventPlayerDesktop.Core.Library.LibraryTrack(wav, wav, "row")));
+        Dispatcher.UIThread.RunJobs();
+        var row = window.GetVisualDescendants().OfType<ListBoxItem>().First(i => i.DataContext is LibraryTrackViewModel);
+        var list = row.FindAncestorOfType<ListBox>()!;
+        var onRow = row.TranslatePoint(new Point(40, row.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(onRow, MouseButton.Left);
+        window.MouseUp(onRow, MouseButton.Left);
+        Assert.True(vm.IsTrackDetailOpen, "a click opens the track's detail");
+        vm.IsTrackDetailOpen = false;
+        Dispatcher.UIThread.RunJobs();
+
+        var belowRows = list.TranslatePoint(new Point(40, list.Bounds.Height - 10), window)!.Value;
+        window.MouseDown(belowRows, MouseButton.Left);
+        window.MouseMove(belowRows + new Point(30, 30), RawInputModifiers.LeftMouseButton);
+        Assert.Empty(((EventPlayerDesktop.App.Views.IDragGhostHost)window).DragGhostLayer!.Children);
+        window.MouseUp(belowRows + new Point(30, 30), MouseButton.Left);
         window.CloseForUpdate();
     }
 }

@@ -147,9 +147,11 @@ public static class ArtworkProvider
         {
             if (Thumbnails.TryGetValue(key, out var hit))
             {
-                // Move-to-front so recently used art survives eviction.
-                ThumbnailAge.Remove(key);
-                ThumbnailAge.AddFirst(key);
+                // Move-to-front so recently used art survives eviction. The key is taken as stored,
+                // since a lookup may differ from it in letter case.
+                var stored = ThumbnailAge.First(k => Thumbnails.Comparer.Equals(k, key));
+                ThumbnailAge.Remove(stored);
+                ThumbnailAge.AddFirst(stored);
                 bitmap = hit;
                 return true;
             }

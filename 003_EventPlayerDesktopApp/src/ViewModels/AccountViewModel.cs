@@ -109,6 +109,10 @@ public partial class AccountViewModel : ObservableObject
         OnPropertyChanged(nameof(PaymentType));
         OnPropertyChanged(nameof(ExpireDate));
         OnPropertyChanged(nameof(DeviceNameText));
+        OnPropertyChanged(nameof(HasBoundPhone));
+        OnPropertyChanged(nameof(HasBoundEmail));
+        OnPropertyChanged(nameof(HasBoundTarget));
+        OnPropertyChanged(nameof(IsProfileContactVerified));
     }
 
     public bool HasRegisterAvatar => RegisterAvatarBitmap is not null;
@@ -533,6 +537,7 @@ public partial class AccountViewModel : ObservableObject
     private async Task UseDefaultRegistrationAsync()
     {
         RegisterNickname = _generatedNickname;
+        _hasCustomRegisterAvatar = false;
         RegisterAvatarBitmap = CreateInitialAvatar(_generatedNickname);
         OnPropertyChanged(nameof(HasRegisterAvatar));
         AuthErrorText = string.Empty;
@@ -871,10 +876,10 @@ public partial class AccountViewModel : ObservableObject
 
             foreach (var item in devices.EnumerateArray())
             {
-                // A device with no "id" gets 0, and the local device id is left null, so no entry
-                // in this list is ever marked as the current machine.
+                // A device with no numeric "id" gets 0, and the local device id is left null, so no
+                // entry in this list is ever marked as the current machine.
                 var model = new BoundDevice(
-                    item.TryGetProperty("id", out var id) ? id.GetInt64() : 0,
+                    item.TryGetProperty("id", out var id) && id.ValueKind == System.Text.Json.JsonValueKind.Number ? id.GetInt64() : 0,
                     null,
                     item.TryGetProperty("deviceName", out var name) ? name.GetString() : null,
                     item.TryGetProperty("boundAt", out var boundAt) ? boundAt.GetString() : null);

@@ -135,7 +135,7 @@ public partial class AutoPlayTrackViewModel : ObservableObject
                 return FormatMs(PlayLengthSeconds);
 
             return Duration > TimeSpan.Zero
-                ? FormatMs(Duration.TotalSeconds)
+                ? FormatMs(Math.Max(0, Duration.TotalSeconds - StartSeconds))
                 : "∎";
         }
     }

@@ -18,6 +18,7 @@ public sealed partial class DeckViewModel : ObservableObject
     private readonly Func<Task<string?>> _pickAudioFile;
     private string? _loggedDeckState;
     private System.Threading.CancellationTokenSource? _deckFadeCts;
+    private float _fadeOutVolume;
     private bool _syncingVolume;
 
     public Func<bool>? CanUseLoop { get; set; }
@@ -130,12 +131,14 @@ public sealed partial class DeckViewModel : ObservableObject
             ImportBlocked?.Invoke();
             return;
         }
-        // Read embedded artwork on the UI thread the instant a file is assigned.
-        _coverData = Core.Library.TrackArtwork.Load(path);
-        _coverPath = null;
+        CancelFadeOut();
         try
         {
             _deck.Load(path);
+            // Read embedded artwork on the UI thread the instant the deck holds the file; a failed
+            // load keeps the old track's cover.
+            _coverData = Core.Library.TrackArtwork.Load(path);
+            _coverPath = null;
             WaveformSeed = StableHash(path);
             ResetLoopMarkers(_deck.Track);
             var range = AutoPlayRangeLookup?.Invoke(path);
@@ -210,7 +213,7 @@ public sealed partial class DeckViewModel : ObservableObject
             Refresh();
         }
 
-        return _deck.State != DeckPlaybackState.Ended;
+        return ErrorText is null && _deck.State != DeckPlaybackState.Ended;
     }
 
     public void Start()
@@ -283,6 +286,7 @@ public sealed partial class DeckViewModel : ObservableObject
     [RelayCommand]
     private void Play()
     {
+        CancelFadeOut();
         _deck.Play();
         Refresh();
     }
@@ -314,6 +318,7 @@ public sealed partial class DeckViewModel : ObservableObject
             Refresh();
             return;
         }
+        CancelFadeOut();
         if (_deck.State == DeckPlaybackState.Playing)
         {
             _deck.Pause();
@@ -328,6 +333,7 @@ public sealed partial class DeckViewModel : ObservableObject
     [RelayCommand]
     private void Pause()
     {
+        CancelFadeOut();
         _deck.Pause();
         Refresh();
     }
@@ -346,6 +352,7 @@ public sealed partial class DeckViewModel : ObservableObject
 
     private void StopCore()
     {
+        CancelFadeOut();
         _deck.Stop();
         Refresh();
     }
@@ -370,9 +377,7 @@ public sealed partial class DeckViewModel : ObservableObject
         }
 
         // Cancel any outstanding fade-out so its tail cannot call Stop() afterwards.
-        _deckFadeCts?.Cancel();
-        _deckFadeCts?.Dispose();
-        _deckFadeCts = null;
+        CancelFadeOut();
         var targetVolume = _deck.Volume;
         if (targetVolume <= 0.01f)
         {
@@ -402,11 +407,13 @@ public sealed partial class DeckViewModel : ObservableObject
         {
             return;
         }
+        // A fade-out pressed again while one runs keeps the volume the first one started from.
+        _fadeOutVolume = _deckFadeCts is null ? _deck.Volume : _fadeOutVolume;
         _deckFadeCts?.Cancel();
         _deckFadeCts?.Dispose();
         var cts = new System.Threading.CancellationTokenSource();
         _deckFadeCts = cts;
-        var original = _deck.Volume;
+        var original = _fadeOutVolume;
         var duration = TimeSpan.FromSeconds(Math.Clamp(FadeSeconds, 0.2, 30));
         _deck.FadeTo(0f, duration);
         try
@@ -415,7 +422,7 @@ public sealed partial class DeckViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            // A later fade-in intentionally replaced this fade; do not stop the new audio.
+            // A later fade, play, pause, stop or load replaced this fade; do not stop the new audio.
             return;
         }
         if (cts.IsCancellationRequested)
@@ -423,9 +430,26 @@ public sealed partial class DeckViewModel : ObservableObject
             return;
         }
 
+        _deckFadeCts = null;
         _deck.Stop();
         _deck.Volume = original;
         Refresh();
+    }
+
+    /// <summary>
+    /// Cancels a fade-out still waiting to stop the deck and puts back the volume it started from,
+    /// so what the user does next is neither stopped nor left quiet by it.
+    /// </summary>
+    private void CancelFadeOut()
+    {
+        if (_deckFadeCts is null)
+        {
+            return;
+        }
+        _deckFadeCts.Cancel();
+        _deckFadeCts.Dispose();
+        _deckFadeCts = null;
+        _deck.Volume = _fadeOutVolume;
     }
 
     [RelayCommand]

@@ -488,7 +488,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         {
             "2T" or "TwoTrack" => DeskMode.TwoTrack,
             "2T+2P" or "TwoTrackTwoPads" => DeskMode.TwoTrackTwoPads,
-            _ => DeskMode.FourTrack
+            "4T" or "FourTrack" => DeskMode.FourTrack,
+            _ => DeskMode
         };
 
         var demoWav = Environment.GetEnvironmentVariable("EP_DEMO_WAV");

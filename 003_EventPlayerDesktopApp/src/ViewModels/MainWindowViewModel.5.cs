@@ -249,7 +249,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         // removed as a result.
         text = Regex.Replace(text, @"(?m)^[ \t]+", string.Empty);
         text = Regex.Replace(text, @"[ \t]+$", string.Empty, RegexOptions.Multiline);
-        LegalDocumentBody = Regex.Replace(text.Trim(), @"\r?\n+", "\n");
+        LegalDocumentBody = Regex.Replace(text.Trim(), @"(\r?\n)+", "\n");
         IsLegalDocumentOpen = true;
     }
 

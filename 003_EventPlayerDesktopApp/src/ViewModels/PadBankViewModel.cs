@@ -96,6 +96,7 @@ public partial class PadBankViewModel : ObservableObject
     [RelayCommand]
     private void Stop()
     {
+        _fadeCts?.Cancel();
         _deck.Stop();
         foreach (var pad in Pads)
             pad.IsActive = false;
@@ -163,6 +164,8 @@ public partial class PadBankViewModel : ObservableObject
     /// </summary>
     private void OnPadTriggered(PadViewModel triggered)
     {
+        // A fade-out still running must not stop the sound that replaced it.
+        _fadeCts?.Cancel();
         foreach (var pad in Pads)
             pad.IsActive = ReferenceEquals(pad, triggered);
     }

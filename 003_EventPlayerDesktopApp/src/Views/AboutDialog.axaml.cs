@@ -27,8 +27,9 @@ public partial class AboutDialog : Window
         VersionText.Text = version;
         // The theme is read once here, so the logo does not follow a theme switch while the dialog
         // is open. A dark theme gets the white logo.
-        AppLogo.Source = new Bitmap(AssetLoader.Open(new Uri(
-            $"avares://EventPlayerDesktop.App/Assets/{(Application.Current?.ActualThemeVariant == ThemeVariant.Dark ? "app_logo_wh.png" : "app_logo_bk.png")}")));
+        using var logo = AssetLoader.Open(new Uri(
+            $"avares://EventPlayerDesktop.App/Assets/{(Application.Current?.ActualThemeVariant == ThemeVariant.Dark ? "app_logo_wh.png" : "app_logo_bk.png")}"));
+        AppLogo.Source = new Bitmap(logo);
     }
 
     private void Close_Click(object? sender, RoutedEventArgs e) => Close();

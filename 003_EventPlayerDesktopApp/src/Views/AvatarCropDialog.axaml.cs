@@ -82,9 +82,9 @@ public partial class AvatarCropDialog : Window
 
     private void OnPointerWheelChanged(object? sender, PointerWheelEventArgs e)
     {
-        var delta = e.Delta.Y > 0 ? 1.1 : 1.0 / 1.1;
+        var delta = e.Delta.Y > 0 ? 1.1 : e.Delta.Y < 0 ? 1.0 / 1.1 : 1.0;
         // Zoom stays between 1x and 5x. Each wheel notch multiplies or divides by 1.1, whatever
-        // the size of the delta.
+        // the size of the delta; a sideways scroll (no vertical delta) leaves it.
         _scale = Math.Clamp(_scale * delta, 1.0, 5.0);
         UpdateTransform();
         e.Handled = true;

@@ -228,6 +228,8 @@ public partial class LibraryPanel : UserControl
     {
         if (_trackList is null)
             return;
+        // A new press ends whatever an earlier click left pending, so no later move drags it.
+        _pressTrack = null;
         // + 添加按钮控件自己处理，列表不拦截
         if (FindAncestor<Button>(e.Source as Visual) is not null)
             return;
@@ -600,8 +602,9 @@ public partial class LibraryPanel : UserControl
             var trans = item.TranslatePoint(new Point(0, 0), _trackScrollViewer ?? (Visual)_trackList);
             if (originalIndex < 0 || trans is null)
                 continue;
-            // 还原到“视觉尚未受插入影响”的原始 ListBox 内容坐标。
-            referenceOriginalTop = trans.Value.Y + scrollY - originalIndex * rowHeight;
+            // 还原到“视觉尚未受插入影响”的原始 ListBox 内容坐标（去掉该行自身的插入位移）。
+            var ownShift = (item.RenderTransform as TranslateTransform)?.Y ?? 0;
+            referenceOriginalTop = trans.Value.Y - ownShift + scrollY - originalIndex * rowHeight;
             found = true;
             break;
         }

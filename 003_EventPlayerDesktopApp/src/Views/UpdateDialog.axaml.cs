@@ -157,8 +157,10 @@ public partial class UpdateDialog : Window
 
         // Installer started — close our window, then have the main window
         // shut the app down (or shut down directly when there is none).
+        // Owner is read before Close, which clears it.
+        var owner = Owner;
         Close();
-        if (Owner is MainWindow main)
+        if (owner is MainWindow main)
         {
             main.CloseForUpdate();
         }
