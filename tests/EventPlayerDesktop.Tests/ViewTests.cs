@@ -73,4 +73,39 @@ public class ViewTests
         window.MouseUp(belowRows + new Point(30, 30), MouseButton.Left);
         window.CloseForUpdate();
     }
+
+    [AvaloniaFact]
+    public async Task AShiftDragUpToTheTopAndBackDropsOnTheRowUnderThePointer()
+    {
+        using var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var library = vm.Library;
+        library.CreatePlaylistCommand.Execute(null);
+        library.NewPlaylistName = "Drag order";
+        library.ConfirmCreatePlaylistCommand.Execute(null);
+        foreach (var title in new[] { "a", "b", "c" })
+            library.AddTrackToSelectedPlaylistCommand.Execute(new LibraryTrackViewModel(new EventPlayerDesktop.Core.Library.LibraryTrack($"/m/{title}.wav", $"/m/{title}.wav", title)));
+        Dispatcher.UIThread.RunJobs();
+        var rows = window.GetVisualDescendants().OfType<ListBoxItem>().Where(i => i.DataContext is LibraryTrackViewModel).ToList();
+        Point At(int index) => rows[index].TranslatePoint(new Point(40, rows[index].Bounds.Height / 2), window)!.Value;
+
+        // c is dragged up onto a (rows a and b make room), then back down onto b.
+        var shiftDrag = RawInputModifiers.LeftMouseButton | RawInputModifiers.Shift;
+        window.MouseDown(At(2), MouseButton.Left, RawInputModifiers.Shift);
+        window.MouseMove(At(2) + new Point(0, -10), shiftDrag);
+        foreach (var row in new[] { 0, 1 })
+        {
+            window.MouseMove(At(row), shiftDrag);
+            await Task.Delay(200);
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick(5);
+            window.MouseMove(At(row), shiftDrag);
+        }
+        window.MouseUp(At(1), MouseButton.Left, RawInputModifiers.Shift);
+        Assert.Equal(["a", "c", "b"], library.Tracks.Select(t => t.Title));
+
+        library.DeleteSelectedPlaylistCommand.Execute(null);
+        library.ConfirmActionCommand.Execute(null);
+        window.CloseForUpdate();
+    }
 }
