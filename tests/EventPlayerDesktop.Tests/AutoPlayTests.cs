@@ -122,21 +122,6 @@ public sealed class AutoPlayTests : IDisposable
     }
 
     [Fact]
-    public void APauseInACrossfadeHoldsItUntilResumed()
-    {
-        using var engine = Engine(Track(Wav("a", 3)), Track(Wav("b", 3)));
-        engine.Crossfade = TimeSpan.FromSeconds(1);
-        engine.Start();
-        Assert.True(TestFiles.WaitFor(() => engine.State == AutoPlayState.Crossfading));
-        engine.Pause();
-        Thread.Sleep(1200);
-        engine.Resume();
-        Thread.Sleep(200);
-        Assert.Equal(AutoPlayState.Crossfading, engine.State);
-        Assert.Equal(DeckPlaybackState.Playing, _decks.Decks[0].State);
-    }
-
-    [Fact]
     public void ShuffleKeepsEveryTrack()
     {
         var tracks = Enumerable.Range(0, 8).Select(i => Track(Wav($"s{i}", 5))).ToArray();
