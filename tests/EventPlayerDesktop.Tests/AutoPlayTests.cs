@@ -106,7 +106,7 @@ public sealed class AutoPlayTests : IDisposable
     }
 
     [Fact]
-    public void AStopWithFadeInTheFadeInRestoresTheWholeVolumeAndNextWaitsForANewStart()
+    public void AStopWithFadeInTheFadeInRestoresTheWholeVolumeAndNextOrPauseWaitsForANewStart()
     {
         using var engine = Engine(Track(Wav("a", 5)), Track(Wav("b", 5)));
         engine.Crossfade = TimeSpan.FromSeconds(1);
@@ -115,6 +115,8 @@ public sealed class AutoPlayTests : IDisposable
         Thread.Sleep(300);
         engine.StopWithFade();
         engine.Next();
+        engine.Pause();
+        engine.Resume();
         Assert.Equal(("a", AutoPlayState.Stopped), (engine.Current!.Title, engine.State));
         Assert.True(TestFiles.WaitFor(() => _decks.Decks.All(d => d.State != DeckPlaybackState.Playing)));
         Assert.Equal(AutoPlayState.Stopped, engine.State);

@@ -129,7 +129,9 @@ public sealed class AutoPlayEngine : IDisposable
   {
     lock (_gate)
     {
-      if (!_playing)
+      // A stop still fading out has already ended the run; pausing it would let Resume report a
+      // run that the fade then stops.
+      if (!_playing || _fadingOut)
         return;
       _playing = false;
       _state = AutoPlayState.Paused;
