@@ -1,12 +1,20 @@
-namespace EventPlayerDesktop.Core.Playback;
+namespace EventPlayerDesktop.Core.Playback
+{
+    public enum AutoPlayMode
+    {
+        Sequential,
+        Shuffle,
+    }
 
-/// <summary>
-/// One saved entry: file path plus start and end trim in seconds.
-/// </summary>
-public sealed record AutoPlaySavedTrack(string Path, double StartSeconds, double EndSeconds);
-
-public sealed record AutoPlaySavedState(
-  List<AutoPlaySavedTrack> Tracks,
-  double CrossfadeSeconds,
-  bool LoopList,
-  bool Shuffle);
+    /// <summary>
+    /// Crossfading is a separate state from Playing, for the overlap between two tracks.
+    /// </summary>
+    public enum AutoPlayState
+    {
+        Stopped,
+        Playing,
+        Paused,
+        Crossfading,
+        Ended,
+    }
+}

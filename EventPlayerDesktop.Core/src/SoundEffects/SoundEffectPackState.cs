@@ -1,10 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-
 namespace EventPlayerDesktop.Core.SoundEffects;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace EventPlayerDesktop.Core.Network;
 
 /// <summary>

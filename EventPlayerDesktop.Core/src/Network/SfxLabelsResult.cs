@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace EventPlayerDesktop.Core.Network;
 
