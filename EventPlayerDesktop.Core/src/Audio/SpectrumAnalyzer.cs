@@ -161,7 +161,7 @@ namespace EventPlayerDesktop.Core.Audio
                 float t = b / (float)BandCount;
                 // Edges are spaced geometrically from bin 1 to bin n/2; with 512 bins and 32
                 // bands, edge 16 is about bin 22.
-                int bin = (int)(1f * MathF.Pow(bins / 1f, t));
+                int bin = (int)MathF.Pow(bins, t);
                 _bandEdges[b] = Math.Clamp(bin, 1, bins);
             }
             // Ensure edges are strictly increasing and non-degenerate.

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using EventPlayerDesktop.Core.Update;
 namespace EventPlayerDesktop.Core.Network;
 public sealed class ApiClient
 {
@@ -371,7 +372,7 @@ public sealed class ApiClient
         catch (Exception ex) { return new SfxLabelsResult(false, $"网络错误：{ex.Message}", Array.Empty<SfxLabelItem>()); }
     }
 
-    public async Task<EventPlayerDesktop.Core.Update.UpdateCheckResult> CheckUpdateAsync(string platform = "windows", CancellationToken cancellationToken = default)
+    public async Task<UpdateCheckResult> CheckUpdateAsync(string platform = "windows", CancellationToken cancellationToken = default)
     {
         // The platform is escaped because it is part of both the signed path and the query.
         var path = "/api/app/latest?platform=" + Uri.EscapeDataString(platform);
@@ -381,12 +382,12 @@ public sealed class ApiClient
             using var response = await _http.SendAsync(request, cancellationToken);
             var text = await response.Content.ReadAsStringAsync(cancellationToken);
             if (!response.IsSuccessStatusCode)
-                return EventPlayerDesktop.Core.Update.UpdateCheckResult.Failure(ExtractMessage(text, $"HTTP {(int)response.StatusCode}"));
+                return UpdateCheckResult.Failure(ExtractMessage(text, $"HTTP {(int)response.StatusCode}"));
             // Parsing is left to AppUpdateInfo. A null result is treated as a format error.
-            var info = EventPlayerDesktop.Core.Update.AppUpdateInfo.Parse(text);
-            return info is null ? EventPlayerDesktop.Core.Update.UpdateCheckResult.Failure("版本信息格式不正确") : EventPlayerDesktop.Core.Update.UpdateCheckResult.Success(info);
+            var info = AppUpdateInfo.Parse(text);
+            return info is null ? UpdateCheckResult.Failure("版本信息格式不正确") : UpdateCheckResult.Success(info);
         }
-        catch (Exception ex) { return EventPlayerDesktop.Core.Update.UpdateCheckResult.Failure($"网络错误：{ex.Message}"); }
+        catch (Exception ex) { return UpdateCheckResult.Failure($"网络错误：{ex.Message}"); }
     }
 
     private HttpRequestMessage BuildRequest(HttpMethod method, string path, string? body = null)
