@@ -14,7 +14,7 @@ public sealed class PreviewAudioPlayer : IDisposable
     /// <summary>
     /// The preview deck always runs at 48000 Hz and the shared output converts as needed.
     /// </summary>
-    private readonly WasapiDeck _deck = new(99, 48_000);
+    private readonly WasapiDeck _deck = new(99, AudioDeckSet.DeckSampleRate);
     private bool _disposed;
 
     public PreviewAudioPlayer(string? deviceId = null)

@@ -138,7 +138,7 @@ public sealed class WasapiDeck : IDeck
         _waveformCts?.Cancel();
         _waveformCts?.Dispose();
         var cts = _waveformCts = new CancellationTokenSource();
-        _waveformPeaks = Enumerable.Repeat(0.1f, 500).ToArray();      // neutral placeholder until the build lands
+        _waveformPeaks = Enumerable.Repeat(0.1f, WaveformPeakBuilder.DefaultBucketCount).ToArray();      // neutral placeholder until the build lands
 
         AudioFileReader reader;
         try
@@ -148,7 +148,7 @@ public sealed class WasapiDeck : IDeck
         catch (Exception ex)
         {
             _state = DeckPlaybackState.Error;
-            throw new InvalidOperationException($"Cannot open audio file '{Path.GetFileName(filePath)}'. Phase 1 supports WAV/MP3/AIFF; FLAC/OGG/Opus/M4A need the FFmpeg decode layer.", ex);
+            throw new InvalidOperationException($"Cannot open audio file '{Path.GetFileName(filePath)}'. WAV/MP3/AIFF are supported; FLAC/OGG/Opus/M4A need the FFmpeg decode layer.", ex);
         }
         ISampleProvider chain = reader;
         // Resampling comes before mono-to-stereo so only one channel is resampled on mono files.
@@ -161,7 +161,7 @@ public sealed class WasapiDeck : IDeck
             // Only the reader owns a file handle, so disposing it is enough when the chain is
             // rejected.
             reader.Dispose();
-            throw new InvalidOperationException($"Only mono/stereo sources are supported in phase 1 (got {chain.WaveFormat.Channels} channels).");
+            throw new InvalidOperationException($"Only mono/stereo sources are supported (got {chain.WaveFormat.Channels} channels).");
         }
         // Knob values set before any track was loaded carry over to the new chain.
         var tone = new ToneSampleProvider(chain) { Low = _toneLow, High = _toneHigh };
@@ -193,7 +193,7 @@ public sealed class WasapiDeck : IDeck
         {
             try
             {
-                var final = WaveformPeakBuilder.Build(filePath, 500, cts.Token, (partial, _) =>
+                var final = WaveformPeakBuilder.Build(filePath, WaveformPeakBuilder.DefaultBucketCount, cts.Token, (partial, _) =>
                 {
                     // The cancellation check keeps a superseded build from publishing after a
                     // newer Load has started.
