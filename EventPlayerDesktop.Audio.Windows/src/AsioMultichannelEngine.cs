@@ -154,13 +154,13 @@ internal sealed class SlotRoutingMixer : ISampleProvider
     /// The map is swapped as a whole reference, so a running Read sees either the old map or the
     /// new one, never a mix of both.
     /// </summary>
-    public void SetMap(ChannelMap map) => System.Threading.Volatile.Write(ref _map, map);
+    public void SetMap(ChannelMap map) => Volatile.Write(ref _map, map);
     public int Read(Span<float> buffer)
     {
         buffer.Clear(); var frames = buffer.Length / _channels; if (frames <= 0) return 0;
         var tempSamples = frames * 2;
         if (_temp.Length < tempSamples) _temp = new float[tempSamples];
-        var map = System.Threading.Volatile.Read(ref _map);
+        var map = Volatile.Read(ref _map);
         var last = _channels - 1;
         for (var slot=0; slot<_sources.Length; slot++)
         {

@@ -1,7 +1,7 @@
 using EventPlayerDesktop.Core.Audio;
 namespace EventPlayerDesktop.Audio.Windows;
 /// <summary>
-/// Sechs Player-Decks: vier Timeline-Decks und zwei Pad-Decks.
+/// Six player decks: four timeline decks and two pad decks.
 /// </summary>
 public sealed class AudioDeckSet : IDisposable
 {

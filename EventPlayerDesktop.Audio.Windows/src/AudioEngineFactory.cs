@@ -86,9 +86,9 @@ public static class AudioEngineFactory
             }
             catch (Exception ex)
             {
-                var null_ = new NullAudioEngine();
-                null_.Start();
-                return new AudioEngineSelection(null_, asioDriverNames, "MME unavailable: " + ex.Message, false);
+                var nullEngine = new NullAudioEngine();
+                nullEngine.Start();
+                return new AudioEngineSelection(nullEngine, asioDriverNames, "MME unavailable: " + ex.Message, false);
             }
         }
 
@@ -106,9 +106,9 @@ public static class AudioEngineFactory
             }
             catch (Exception ex)
             {
-                var null_ = new NullAudioEngine();
-                null_.Start();
-                return new AudioEngineSelection(null_, asioDriverNames, "WASAPI unavailable: " + ex.Message, false);
+                var nullEngine = new NullAudioEngine();
+                nullEngine.Start();
+                return new AudioEngineSelection(nullEngine, asioDriverNames, "WASAPI unavailable: " + ex.Message, false);
             }
         }
 

@@ -47,7 +47,7 @@ public sealed class MeteringSampleProvider : ISampleProvider
             return read;
         }
 
-        var peak = 0f; var fallbackPeak = 0f; var rightPeak = 0f;
+        var peak = 0f; var leftPeak = 0f; var rightPeak = 0f;
         var stereo = WaveFormat.Channels == 2;
         for (var i = 0; i < read; i++)
         {
@@ -59,7 +59,7 @@ public sealed class MeteringSampleProvider : ISampleProvider
             var leftSample = !stereo || (i & 1) == 0;
             if (leftSample)
             {
-                if (magnitude > fallbackPeak) fallbackPeak = magnitude;
+                if (magnitude > leftPeak) leftPeak = magnitude;
             }
             else if (magnitude > rightPeak) rightPeak = magnitude;
             if (!stereo && magnitude > rightPeak) rightPeak = magnitude;
@@ -67,13 +67,12 @@ public sealed class MeteringSampleProvider : ISampleProvider
             // Stereo frames are processed once, on the left sample, reading buffer[i + 1] for the
             // right.
             if (stereo && (i & 1) != 0) continue;
-            var left = stereo ? buffer[i] : sample;
             var right = stereo ? buffer[i + 1] : sample;
-            UpdateRollingRms(left, right);
+            UpdateRollingRms(sample, right);
         }
 
         _peak = peak;
-        _leftPeak = fallbackPeak;
+        _leftPeak = leftPeak;
         _rightPeak = rightPeak;
         if (_windowCount > 0)
         {

@@ -66,8 +66,6 @@ public sealed class RoutedAudioEngine : IAudioEngine
         foreach (var group in routes.GroupBy(r => r.DeviceId ?? string.Empty).ToList())
         {
             var deviceId = string.IsNullOrEmpty(group.Key) ? null : group.Key;
-            var sr = sampleRate;
-            var buffer = bufferMs;
             var inputs = new List<(ISampleProvider provider, int offset)>();
             foreach (var route in group)
                 if (bySlot.TryGetValue(route.Slot, out var deck) && routed.Add(deck))
@@ -75,8 +73,8 @@ public sealed class RoutedAudioEngine : IAudioEngine
                     // A deck feeds only the first device it is routed to: two buses pulling its one
                     // stream on their own threads would each get every other chunk.
                     ISampleProvider provider = GetTone(deck);
-                    if (provider.WaveFormat.SampleRate != sr)
-                        provider = new WdlResamplingSampleProvider(provider, sr);
+                    if (provider.WaveFormat.SampleRate != sampleRate)
+                        provider = new WdlResamplingSampleProvider(provider, sampleRate);
                     // A negative offset is clamped to 0. Each input fills two channels starting at
                     // its offset.
                     inputs.Add((provider, Math.Max(0, route.ChannelOffset)));
@@ -86,7 +84,7 @@ public sealed class RoutedAudioEngine : IAudioEngine
             // 4, for example, give 6 channels.
             var channels = Math.Max(2, inputs.Max(i => i.offset + 2));
             var name = choices.TryGetValue((backend, deviceId), out var c) ? c : backend + " · " + (deviceId ?? "default");
-            var bus = new Bus(backend, deviceId, sr, buffer, preferences.AsioBufferSamples, channels, inputs, name);
+            var bus = new Bus(backend, deviceId, sampleRate, bufferMs, preferences.AsioBufferSamples, channels, inputs, name);
             // A device that fails to open is recorded in BusErrors and skipped, so the other
             // devices still play.
             try { bus.Open(_enumerator, _devices, this); _buses.Add(bus); }

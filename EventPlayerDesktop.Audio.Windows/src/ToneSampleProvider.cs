@@ -46,7 +46,7 @@ public sealed class ToneSampleProvider : ISampleProvider
             _low = v;
             // A fresh set replaces the old one, so its biquads start with empty history and a
             // brief click on a big jump is possible.
-            System.Threading.Volatile.Write(ref _filters, Build(GainDb(_low), GainDb(_high)));
+            Volatile.Write(ref _filters, Build(GainDb(_low), GainDb(_high)));
         }
     }
 
@@ -58,7 +58,7 @@ public sealed class ToneSampleProvider : ISampleProvider
             var v = Math.Clamp(value, 0f, 1f);
             if (Math.Abs(v - _high) < 0.0001f) return;
             _high = v;
-            System.Threading.Volatile.Write(ref _filters, Build(GainDb(_low), GainDb(_high)));
+            Volatile.Write(ref _filters, Build(GainDb(_low), GainDb(_high)));
         }
     }
 
@@ -69,7 +69,7 @@ public sealed class ToneSampleProvider : ISampleProvider
 
         // Reads the set once per buffer, so every sample in this buffer goes through the same
         // coefficients even if a knob moves mid-loop.
-        var f = System.Threading.Volatile.Read(in _filters);
+        var f = Volatile.Read(in _filters);
         // The flat set holds null filters, so this early return is required, not just a shortcut.
         if (f.IsFlat) return count;
 

@@ -7,7 +7,7 @@ using NAudio.Wave.SampleProviders;
 namespace EventPlayerDesktop.Audio.Windows;
 
 /// <summary>
-/// The Windows audio engine: two decks mixed through WasapiOut in shared mode or in exclusive
+/// The Windows audio engine: the decks and pad decks mixed through WasapiOut in shared mode or in exclusive
 /// mode, on the default render device or a chosen one.
 /// </summary>
 public sealed class WasapiAudioEngine : MixerAudioEngineBase
