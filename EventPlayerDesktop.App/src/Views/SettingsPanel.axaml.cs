@@ -9,7 +9,7 @@ public partial class SettingsPanel : UserControl
     public SettingsPanel()
     {
         InitializeComponent();
-        // The item templates and themes are built in code (SettingsPanel.2 and .3).
+        // The item templates and themes are built in code (SettingsPanel.Templates and SettingsPanel.LedStyleTemplate).
         DriverModeBox.ItemTemplate = CreateDriverModeTemplate();
         DeviceBox.ItemTemplate = CreateDeviceItemTemplate();
         DeviceBox.ItemContainerTheme = CreateAvailabilityItemTheme();
