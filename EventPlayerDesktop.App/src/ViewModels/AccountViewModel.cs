@@ -5,6 +5,7 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EventPlayerDesktop.Core.Network;
+using EventPlayerDesktop.App.Localization;
 
 namespace EventPlayerDesktop.App.ViewModels;
 
@@ -118,7 +119,7 @@ public partial class AccountViewModel : ObservableObject
     public bool HasRegisterAvatar => RegisterAvatarBitmap is not null;
     public bool IsRegisterStep4 => IsRegisterPage && RegisterStep == 4;
     public string RegisterStepText => RegisterStep == 4 ? "STEP - 4，最后一步" : $"STEP - {RegisterStep}";
-    public string RegisterDefaultNicknameText => EventPlayerDesktop.App.Localization.LocalizationService.Instance["reg_nickname_default_hint"] + _generatedNickname;
+    public string RegisterDefaultNicknameText => LocalizationService.Instance["reg_nickname_default_hint"] + _generatedNickname;
 
     /// <summary>
     /// Only "phone" and "email" need a verification code; any other field, including unknown ones,
@@ -186,7 +187,7 @@ public partial class AccountViewModel : ObservableObject
     /// </summary>
     private string GenerateDefaultNickname()
     {
-        var language = EventPlayerDesktop.App.Localization.LocalizationService.Instance.Language;
+        var language = LocalizationService.Instance.Language;
 
         if (language.StartsWith("zh", StringComparison.OrdinalIgnoreCase))
         {
@@ -256,7 +257,7 @@ public partial class AccountViewModel : ObservableObject
     [ObservableProperty] private string displayName = string.Empty;
     [ObservableProperty] private string entitlementText = "未登录";
     [ObservableProperty] private bool isBusy;
-    [ObservableProperty] private string deviceStatus = EventPlayerDesktop.App.Localization.LocalizationService.Instance["device_list_not_loaded"];
+    [ObservableProperty] private string deviceStatus = LocalizationService.Instance["device_list_not_loaded"];
 
     public ObservableCollection<BoundDeviceViewModel> Devices { get; } = [];
     public ObservableCollection<PayPlanViewModel> Plans { get; } = [];
@@ -314,14 +315,14 @@ public partial class AccountViewModel : ObservableObject
     {
         if (!AgreeTerms)
         {
-            AuthErrorText = EventPlayerDesktop.App.Localization.LocalizationService.Instance["login_agree_required"];
+            AuthErrorText = LocalizationService.Instance["login_agree_required"];
             AuthErrorIsError = true;
             return;
         }
 
         if (IsBusy || string.IsNullOrWhiteSpace(Account) || string.IsNullOrWhiteSpace(Password))
         {
-            AuthErrorText = EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_error_enter_account_password"];
+            AuthErrorText = LocalizationService.Instance["auth_error_enter_account_password"];
             AuthErrorIsError = true;
             return;
         }
@@ -811,7 +812,7 @@ public partial class AccountViewModel : ObservableObject
 
     private void SetAuthError(string key)
     {
-        AuthErrorText = EventPlayerDesktop.App.Localization.LocalizationService.Instance[key];
+        AuthErrorText = LocalizationService.Instance[key];
         AuthErrorIsError = true;
     }
 
@@ -979,7 +980,7 @@ public partial class AccountViewModel : ObservableObject
             return;
         }
 
-        AuthErrorText = EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_code_sent"];
+        AuthErrorText = LocalizationService.Instance["auth_code_sent"];
         AuthErrorIsError = false;
 
         // A single 300-second countdown is shared by the reset, register and profile code buttons.
@@ -1001,7 +1002,7 @@ public partial class AccountViewModel : ObservableObject
         }
     }
 
-    public string CodeButtonText => CodeCountdown > 0 ? $"{CodeCountdown}s" : EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_get_code"];
+    public string CodeButtonText => CodeCountdown > 0 ? $"{CodeCountdown}s" : LocalizationService.Instance["auth_get_code"];
 
     public bool CanSendCode => CodeCountdown == 0;
 
@@ -1011,7 +1012,7 @@ public partial class AccountViewModel : ObservableObject
     [RelayCommand]
     private void TogglePasswordVisibility() => IsPasswordVisible = !IsPasswordVisible;
 
-    public string RegisterStep2Hint => EventPlayerDesktop.App.Localization.LocalizationService.Instance.Format("reg_step2_hint", NormalizeAccount(RegisterAccount));
+    public string RegisterStep2Hint => LocalizationService.Instance.Format("reg_step2_hint", NormalizeAccount(RegisterAccount));
 
     public bool HasBoundPhone => !string.IsNullOrWhiteSpace(_session?.Phone);
 
@@ -1232,7 +1233,7 @@ public partial class AccountViewModel : ObservableObject
         }
 
         DeviceStatus = result.Ok
-            ? EventPlayerDesktop.App.Localization.LocalizationService.Instance.Format("device_count_format", Devices.Count)
+            ? LocalizationService.Instance.Format("device_count_format", Devices.Count)
             : result.Message;
     }
 
@@ -1419,7 +1420,7 @@ public partial class AccountViewModel : ObservableObject
             return;
         }
 
-        AuthErrorText = EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_code_sent"];
+        AuthErrorText = LocalizationService.Instance["auth_code_sent"];
         AuthErrorIsError = false;
         CodeCountdown = 300;
         _ = RunCountdownAsync();
@@ -1584,7 +1585,7 @@ public partial class AccountViewModel : ObservableObject
         EntitlementText = "未登录";
         StatusText = "已退出登录";
         Devices.Clear();
-        DeviceStatus = EventPlayerDesktop.App.Localization.LocalizationService.Instance["device_list_not_loaded"];
+        DeviceStatus = LocalizationService.Instance["device_list_not_loaded"];
 
         if (_sessionPath is not null)
         {
@@ -1719,12 +1720,12 @@ public partial class AccountViewModel : ObservableObject
     }
 
     public string AuthTitle => IsLoginPage
-        ? EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_login"]
+        ? LocalizationService.Instance["auth_login"]
         : IsResetPage
-            ? EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_reset_password"]
-            : EventPlayerDesktop.App.Localization.LocalizationService.Instance["auth_register"];
+            ? LocalizationService.Instance["auth_reset_password"]
+            : LocalizationService.Instance["auth_register"];
 
-    public string PanelTitle => IsLoggedIn && !IsResetPage ? EventPlayerDesktop.App.Localization.LocalizationService.Instance["profile_title"] : AuthTitle;
+    public string PanelTitle => IsLoggedIn && !IsResetPage ? LocalizationService.Instance["profile_title"] : AuthTitle;
 
     public bool IsAuthPagesVisible => !IsLoggedIn || IsResetPage;
 

@@ -367,7 +367,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsChineseTraditional));
         OnPropertyChanged(nameof(IsEnglish));
         OnPropertyChanged(nameof(IsSystemLanguage));
-        EventPlayerDesktop.App.Localization.LocalizationService.Instance.SetLanguage(language);
+        LocalizationService.Instance.SetLanguage(language);
         // Persisting the choice is best-effort: a write failure is swallowed, and the language
         // still changes for this session.
         try

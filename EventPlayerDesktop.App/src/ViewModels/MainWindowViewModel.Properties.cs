@@ -21,6 +21,8 @@ using CommunityToolkit.Mvvm.Input;
 using EventPlayerDesktop.Audio.Windows;
 using EventPlayerDesktop.Core.Audio;
 using EventPlayerDesktop.Core.Network;
+using EventPlayerDesktop.App.Controls;
+using EventPlayerDesktop.App.Services;
 
 namespace EventPlayerDesktop.App.ViewModels;
 
@@ -311,7 +313,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     public bool IsChineseTraditional => _languageMode == "zh-TW";
     public bool IsEnglish => _languageMode == "en";
     public bool IsSystemLanguage => _languageMode == "System";
-    public IReadOnlyList<EventPlayerDesktop.App.Controls.LedStyleOption> LedStyles => EventPlayerDesktop.App.Controls.LedStyleService.Options;
+    public IReadOnlyList<LedStyleOption> LedStyles => LedStyleService.Options;
     /// <summary>
     /// A new bitmap is loaded on every read of this property; the light theme uses the dark-ink
     /// logo and every other theme mode uses the white one.
@@ -386,7 +388,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         : _engine.BackendName.Contains("WASAPI", StringComparison.OrdinalIgnoreCase) ? "WASAPI"
         : "SILENT";
     public string AppVersionText { get; } = ResolveAppVersionText();
-    public bool HasNewVersion => EventPlayerDesktop.App.Services.UpdateState.HasNewVersion;
+    public bool HasNewVersion => UpdateState.HasNewVersion;
 
     private void OnUpdateStateChanged(object sender, EventArgs e)
     {

@@ -132,7 +132,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
     partial void OnLedSyncMillisecondsChanged(int value)
     {
-        EventPlayerDesktop.App.Controls.LedSyncService.SetDelay(value);
+        LedSyncService.SetDelay(value);
         OnPropertyChanged(nameof(LedSyncText));
     }
 

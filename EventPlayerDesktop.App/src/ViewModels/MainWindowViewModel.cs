@@ -13,6 +13,8 @@ using EventPlayerDesktop.Core.Audio;
 using EventPlayerDesktop.Core.Library;
 using EventPlayerDesktop.Core.Network;
 using EventPlayerDesktop.Core.Playback;
+using EventPlayerDesktop.App.Services;
+using EventPlayerDesktop.App.Theme;
 
 namespace EventPlayerDesktop.App.ViewModels;
 
@@ -64,9 +66,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         AppVersionText = ResolveAppVersionText();
         RightRailTransform = CreateSlideTransform(0);
         RightPanelTransform = CreateSlideTransform(320);
-        EventPlayerDesktop.App.Services.UpdateState.Changed += OnUpdateStateChanged;
-        _themeMode = EventPlayerDesktop.App.Theme.AppTheme.LoadPreference();
-        EventPlayerDesktop.App.Theme.AppTheme.Apply(_themeMode);
+        UpdateState.Changed += OnUpdateStateChanged;
+        _themeMode = AppTheme.LoadPreference();
+        AppTheme.Apply(_themeMode);
         var languagePath = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "EventPlayerDesktop", "language.txt");
@@ -242,8 +244,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         FadeSeconds = LoadNumberPreference("fade-seconds.txt", FadeSeconds);
         BalanceAnimationSeconds = LoadNumberPreference("balance-animation-seconds.txt", BalanceAnimationSeconds);
         Premium = new PremiumViewModel(_api, OpenLoginForPurchase, OpenPurchaseWebsite);
-        EventPlayerDesktop.App.Services.SoundEffectLabels.Changed += Pads.RefreshLabels;
-        _ = EventPlayerDesktop.App.Services.SoundEffectLabels.InitializeAsync(_api);
+        SoundEffectLabels.Changed += Pads.RefreshLabels;
+        _ = SoundEffectLabels.InitializeAsync(_api);
         foreach (var deck in Decks)
         {
             // Lambdas read AutoPlay when called, so each deck always sees the current engine state
@@ -607,7 +609,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         // every refresh.
         if ((DateTime.Now - _lastSystemInfoUpdate).TotalSeconds >= 2)
         {
-            var info = EventPlayerDesktop.App.Services.SystemInfoService.Query();
+            var info = SystemInfoService.Query();
             BatteryPercent = info.BatteryPercent;
             IsCharging = info.IsCharging;
             SignalLevel = info.SignalLevel;
