@@ -518,7 +518,7 @@ public partial class MainWindow : Window, IDragGhostHost
             AllowMultiple = false,
             FileTypeFilter = new[]
             {
-                new FilePickerFileType("Audio (phase 1: WAV / MP3 / AIFF)")
+                new FilePickerFileType("Audio (WAV / MP3 / AIFF)")
                 {
                     Patterns = ["*.wav", "*.mp3", "*.aiff", "*.aif"]
                 }
@@ -539,7 +539,7 @@ public partial class MainWindow : Window, IDragGhostHost
             AllowMultiple = true,
             FileTypeFilter = new[]
             {
-                new FilePickerFileType("Audio (phase 1: WAV / MP3 / AIFF)")
+                new FilePickerFileType("Audio (WAV / MP3 / AIFF)")
                 {
                     Patterns = ["*.wav", "*.mp3", "*.aiff", "*.aif"]
                 }
