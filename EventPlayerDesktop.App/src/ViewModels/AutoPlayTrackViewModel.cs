@@ -68,7 +68,7 @@ public partial class AutoPlayTrackViewModel : ObservableObject
     /// <summary>
     /// Loaded again on every read and not cached; each binding refresh reloads the thumbnail.
     /// </summary>
-    public Bitmap? Cover => ArtworkProvider.LoadThumbnail(_path, null, 128);
+    public Bitmap? Cover => ArtworkProvider.LoadThumbnail(_path, null, ArtworkProvider.RowThumbnailEdge);
 
     public TimeSpan Duration => _tag.Duration;
 

@@ -83,7 +83,7 @@ public sealed partial class LibraryNodeViewModel : ObservableObject
             {
                 // A cover path that is blank or fails to load falls through to the first track's
                 // artwork; an empty node has no cover.
-                var loaded = ArtworkProvider.LoadImageThumbnail(_coverPath, 128);
+                var loaded = ArtworkProvider.LoadImageThumbnail(_coverPath, ArtworkProvider.RowThumbnailEdge);
                 if (loaded is not null)
                 {
                     return loaded;
@@ -92,7 +92,7 @@ public sealed partial class LibraryNodeViewModel : ObservableObject
 
             return _firstTrack is null
                 ? null
-                : ArtworkProvider.LoadThumbnail(_firstTrack.FilePath, _firstTrack.CoverData, 128);
+                : ArtworkProvider.LoadThumbnail(_firstTrack.FilePath, _firstTrack.CoverData, ArtworkProvider.RowThumbnailEdge);
         }
     }
 

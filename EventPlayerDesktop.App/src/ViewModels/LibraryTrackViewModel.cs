@@ -18,7 +18,7 @@ public sealed class LibraryTrackViewModel
     /// <summary>
     /// Loads a thumbnail on every get; HasCover and HasNoCover each load it again.
     /// </summary>
-    public Bitmap? Cover => ArtworkProvider.LoadThumbnail(Track.FilePath, Track.CoverData, 128);
+    public Bitmap? Cover => ArtworkProvider.LoadThumbnail(Track.FilePath, Track.CoverData, ArtworkProvider.RowThumbnailEdge);
 
     public bool HasCover => Cover is not null;
 

@@ -81,7 +81,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         Decks[0].LoadFile(track.FilePath, true);
     }
 
-    // Load from library to specified deck T1~T5.
+    // Load from library to specified deck T1~T4.
     private void OnLibraryImportTrackToDeck(LibraryTrack track, int deckIndex)
     {
         if (AutoPlay.IsEngineRunning)
