@@ -1,7 +1,6 @@
 namespace EventPlayerDesktop.Core.Library;
 
 using System;
-using TagLib;
 
 public sealed record AudioTagInfo(
     string? Title,

@@ -3,7 +3,6 @@ namespace EventPlayerDesktop.Core.Library;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Reflection;
 
 /// <summary>
 /// Deterministic fallback artwork for tracks without embedded cover data.

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Security;
-using TagLib;
 using File = TagLib.File;
 
 namespace EventPlayerDesktop.Core.Library;
