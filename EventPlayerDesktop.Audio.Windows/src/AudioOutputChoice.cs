@@ -1,5 +1,3 @@
-using NAudio.Wave;
-
 namespace EventPlayerDesktop.Audio.Windows;
 /// <summary>
 /// Known output choices for Settings. Sample rates and buffer sizes are supplied by the driver/device. The streaming rate remains 48 kHz.
