@@ -2,16 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
-using Avalonia.VisualTree;
 using Avalonia.Threading;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Views;
-using EventPlayerDesktop.Core.Models;
 
 namespace EventPlayerDesktop.App;
 

@@ -6,7 +6,6 @@ using EventPlayerDesktop.App.Localization;
 using EventPlayerDesktop.App.Theme;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using EventPlayerDesktop.App.Services;
 
 namespace EventPlayerDesktop.App.ViewModels;
 

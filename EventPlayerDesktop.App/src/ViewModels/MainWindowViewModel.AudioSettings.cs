@@ -10,12 +10,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EventPlayerDesktop.App.Localization;
-using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.Audio.Windows;
 using EventPlayerDesktop.Core.Audio;
 

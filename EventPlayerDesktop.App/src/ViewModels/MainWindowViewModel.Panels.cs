@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Net.NetworkInformation;
@@ -12,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
-using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -23,7 +21,6 @@ using EventPlayerDesktop.App.Localization;
 using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Theme;
 using EventPlayerDesktop.Audio.Windows;
-using EventPlayerDesktop.Core.Library;
 using Avalonia;
 
 namespace EventPlayerDesktop.App.ViewModels;

@@ -1,17 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using EventPlayerDesktop.Audio.Windows;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using EventPlayerDesktop.App.Controls;
-using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.App.Views;
 using EventPlayerDesktop.Core.Audio;
-using EventPlayerDesktop.Core.Update;
 using EventPlayerDesktop.Core.Library;
 
 namespace EventPlayerDesktop.App.ViewModels;

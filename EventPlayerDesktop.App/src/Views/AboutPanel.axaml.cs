@@ -1,6 +1,4 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using System.Diagnostics.CodeAnalysis;
 
 namespace EventPlayerDesktop.App.Views;

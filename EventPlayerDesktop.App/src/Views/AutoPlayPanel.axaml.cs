@@ -2,7 +2,6 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
-using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
 
 namespace EventPlayerDesktop.App.Views;

@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using EventPlayerDesktop.App.Localization;
 using System;
 
 namespace EventPlayerDesktop.App.Views;

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using EventPlayerDesktop.App.Localization;
 
 namespace EventPlayerDesktop.App.Views;
 

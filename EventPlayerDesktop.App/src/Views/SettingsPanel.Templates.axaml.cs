@@ -5,17 +5,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Data.Converters;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using CommunityToolkit.Mvvm.ComponentModel;
 using EventPlayerDesktop.App.Controls;
 using EventPlayerDesktop.App.Converters;
 using EventPlayerDesktop.App.Localization;
-using EventPlayerDesktop.App.Services;
 using EventPlayerDesktop.Core;
 namespace EventPlayerDesktop.App.Views;
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using EventPlayerDesktop.App.Controls;
-using EventPlayerDesktop.App.ViewModels;
 
 namespace EventPlayerDesktop.App.Views;
 
